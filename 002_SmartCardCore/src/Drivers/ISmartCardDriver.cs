@@ -37,17 +37,17 @@ namespace SmartCard.Core.Drivers
         /// <summary>
         /// Checks if a smart card is present and can be accessed
         /// </summary>
-        /// <returns>True if card is present and accessible</returns>
-        (bool Success, string? Atr, ErrorResponse? Error) CheckCardStatus();
+        /// <returns>Tuple with (success, card type read from EF 0501, ErrorResponse)</returns>
+        (bool success, string? cardType, ErrorResponse? error) CheckCardStatus();
 
         /// <summary>
         /// Reads a specific file from the card
         /// </summary>
         /// <param name="fileIdHigh">Higher byte of file ID</param>
         /// <param name="fileIdLow">Lower byte of file ID</param>
-        /// <param name="readSignature">If true, reads the digital signature file after the main file</param>
-        /// <returns>Tuple with (Success, FileContent, Signature (if readSignature=true), ErrorResponse)</returns>
-        (bool Success, string? FileContent, string? Signature, ErrorResponse? Error) ReadFile(byte fileIdHigh, byte fileIdLow, bool readSignature = true);
+        /// <param name="verifySignature">If true, reads the digital signature file after the main file</param>
+        /// <returns>Tuple with (success, data, digitalSignature (if verifySignature=true), ErrorResponse)</returns>
+        (bool success, string? data, string? digitalSignature, ErrorResponse? error) ReadFile(byte fileIdHigh, byte fileIdLow, bool verifySignature = true);
 
         /// <summary>
         /// Performs VERIFY PIN operation on the card

@@ -36,29 +36,29 @@ public static class VUActivitiesParser
     /// Parses VU Activities TRTP-02 from byte array
     /// </summary>
     /// <param name="data">The byte array containing the VU Activities data</param>
-    /// <param name="startOffset">The starting offset in the byte array</param>
+    /// <param name="startPosition">The starting offset in the byte array</param>
     /// <returns>Tuple containing the parsed VUActivitiesData and the new offset</returns>
-    public static (VUActivitiesData? data, int newOffset) Parse(byte[] data, int startOffset)
+    public static (VUActivitiesData? activitiesData, int nextPosition) Parse(byte[] data, int startPosition)
     {
         // Every section reader throws when its bytes run out, and some single-byte reads can throw
-        // index errors. This catch turns any such failure into (null, startOffset), so callers
+        // index errors. This catch turns any such failure into (null, startPosition), so callers
         // detect failure by a null result and an offset that did not move.
         try
         {
             // The test compares the length of the whole array, not the bytes left after
-            // startOffset, against the fixed value from GetMinimumSize. Shorter input logs a
+            // startPosition, against the fixed value from GetMinimumSize. Shorter input logs a
             // message and returns without throwing.
             if (data == null || data.Length < GetMinimumSize())
             {
                 Console.WriteLine($"VUActivitiesParser.Parse: Input data is too short. Expected minimum {GetMinimumSize()} bytes, got {data?.Length ?? 0}");
-                return (null, startOffset);
+                return (null, startPosition);
             }
 
             var activities = new VUActivitiesData();
             // offset is the single cursor for the whole block. Each helper below reads at it and
             // advances it by exactly the bytes it consumed, so the call order here must match the
             // byte layout.
-            int offset = startOffset;
+            int offset = startPosition;
 
             // Parse TimeReal (4 bytes)
             activities.TimeReal = ParseTimeReal(data, ref offset);
@@ -94,7 +94,7 @@ public static class VUActivitiesParser
         catch (Exception ex)
         {
             Console.WriteLine($"VUActivitiesParser.Parse: Error parsing VU activities data: {ex.Message}");
-            return (null, startOffset);
+            return (null, startPosition);
         }
     }
 
@@ -103,7 +103,7 @@ public static class VUActivitiesParser
     /// </summary>
     /// <param name="hexString">The hexadecimal string representation</param>
     /// <returns>Tuple containing the parsed VUActivitiesData and the new offset</returns>
-    public static (VUActivitiesData? data, int newOffset) Parse(string hexString)
+    public static (VUActivitiesData? activitiesData, int nextPosition) Parse(string hexString)
     {
         try
         {

@@ -34,25 +34,25 @@ namespace VUDetailedSpeedParsingUtilities
         /// <summary>
         /// Parse VU detailed speed data from binary data (byte array)
         /// </summary>
-        public static (VUDetailedSpeedData detailedSpeed, int nextOffset) Parse(byte[] data, int startOffset)
+        public static (VUDetailedSpeedData detailedSpeedData, int nextPosition) Parse(byte[] data, int startPosition)
         {
             // Any exception from the section parser, such as fewer than two bytes left for the
-            // block count at startOffset, is caught below and reported as a null result.
+            // block count at startPosition, is caught below and reported as a null result.
             try
             {
                 // Validate input
                 if (data == null || data.Length < GetMinimumSize())
                 {
                     // The minimum-size check looks at the whole array length, not the bytes left
-                    // after startOffset, so an array of 200 bytes passes it even when startOffset
+                    // after startPosition, so an array of 200 bytes passes it even when startPosition
                     // is 150.
                     Console.WriteLine($"VUDetailedSpeedParser.Parse: Input data is too short. Expected minimum {GetMinimumSize()} bytes, got {data?.Length ?? 0}");
-                    // Returning startOffset unchanged tells the caller that nothing was consumed.
-                    return (null, startOffset);
+                    // Returning startPosition unchanged tells the caller that nothing was consumed.
+                    return (null, startPosition);
                 }
                 
                 var detailedSpeed = new VUDetailedSpeedData();
-                var offset = startOffset;
+                var offset = startPosition;
                 
                 // Parse VU Detailed Speed Data (DDP_032)
                 detailedSpeed.vuDetailedSpeedData = ParseVUDetailedSpeedData(data, ref offset);
@@ -72,14 +72,14 @@ namespace VUDetailedSpeedParsingUtilities
             catch (Exception ex)
             {
                 Console.WriteLine($"VUDetailedSpeedParser.Parse: Error parsing VU detailed speed data: {ex.Message}");
-                return (null, startOffset);
+                return (null, startPosition);
             }
         }
         
         /// <summary>
         /// Parse VU detailed speed data from hex string
         /// </summary>
-        public static (VUDetailedSpeedData detailedSpeed, int nextOffset) Parse(string hexString)
+        public static (VUDetailedSpeedData detailedSpeedData, int nextPosition) Parse(string hexString)
         {
             try
             {

@@ -46,21 +46,21 @@ namespace VUEventsFaultsParsingUtilities
         /// Parses VU events & faults data from a byte array
         /// </summary>
         /// <param name="data">Byte array containing the VUEventsFaults data (after "76 03" header)</param>
-        /// <param name="startOffset">Starting offset in the data array</param>
+        /// <param name="startPosition">Starting offset in the data array</param>
         /// <returns>Tuple containing the parsed VUEventsFaultsData and the new offset after parsing</returns>
-        public static (VUEventsFaultsData? parsedData, int newOffset) Parse(byte[] data, int startOffset)
+        public static (VUEventsFaultsData? eventsFaultsData, int nextPosition) Parse(byte[] data, int startPosition)
         {
             // Any exception from the section readers ends in the catch below and yields (null,
-            // startOffset). That includes the ArgumentException thrown when a count byte or a
+            // startPosition). That includes the ArgumentException thrown when a count byte or a
             // control field runs past the end.
             try
             {
                 // The minimum is compared with the length of the whole array, not with the bytes
-                // left after startOffset.
+                // left after startPosition.
                 if (data == null || data.Length < GetMinimumSize())
                 {
                     Console.WriteLine($"VUEventsFaultsParser.Parse: Input data is too short. Expected minimum {GetMinimumSize()} bytes, got {data?.Length ?? 0}");
-                    return (null, startOffset);
+                    return (null, startPosition);
                 }
 
                 // Every section property is replaced below. Signature keeps its default of 128
@@ -68,7 +68,7 @@ namespace VUEventsFaultsParsingUtilities
                 var eventsFaults = new VUEventsFaultsData();
                 // offset is shared by reference across the readers, so the calls below must keep
                 // this order: each one starts exactly where the previous one stopped.
-                int offset = startOffset;
+                int offset = startPosition;
 
                 // Parse VU Faults
                 eventsFaults.VUFaultData = ParseVUFaultData(data, ref offset);
@@ -102,7 +102,7 @@ namespace VUEventsFaultsParsingUtilities
                 Console.WriteLine($"VUEventsFaultsParser.Parse: Error parsing VU events & faults data: {ex.Message}");
                 // On failure the caller gets back the offset it passed in, so nothing counts as
                 // consumed even if some sections were read.
-                return (null, startOffset);
+                return (null, startPosition);
             }
         }
 
@@ -111,7 +111,7 @@ namespace VUEventsFaultsParsingUtilities
         /// </summary>
         /// <param name="hexString">Hex string containing the VUEventsFaults data</param>
         /// <returns>Tuple containing the parsed VUEventsFaultsData and the new offset after parsing</returns>
-        public static (VUEventsFaultsData? parsedData, int newOffset) Parse(string hexString)
+        public static (VUEventsFaultsData? eventsFaultsData, int nextPosition) Parse(string hexString)
         {
             try
             {

@@ -39,27 +39,27 @@ public static class VUOverviewParser
     private const int CONTROL_RECORD_SIZE = 31;
     
     /// <summary>
-    /// The default startOffset of 2 steps over the two prefix bytes that GetBinaryDataInDDD writes,
+    /// The default startPosition of 2 steps over the two prefix bytes that GetBinaryDataInDDD writes,
     /// so a prefixed buffer can be passed straight in. The returned offset points just past the
     /// last byte consumed, so a caller can continue with the next block.
     /// </summary>
-    public static (VUOverviewData overviewData, int nextOffset) Parse(byte[] data, int startOffset = 2)
+    public static (VUOverviewData overviewData, int nextPosition) Parse(byte[] data, int startPosition = 2)
     {
         try
         {
             // The minimum is 621 bytes, from GetMinimumSize. A shorter or null buffer returns
-            // startOffset unchanged, while any failure further on returns -1, which lets a caller
+            // startPosition unchanged, while any failure further on returns -1, which lets a caller
             // tell the two cases apart.
             if (data == null || data.Length < GetMinimumSize())
             {
                 Console.WriteLine($"VUOverviewParser.Parse: Input data is too short. Expected minimum {GetMinimumSize()} bytes, got {data?.Length ?? 0}");
-                return (null, startOffset);
+                return (null, startPosition);
             }
 
             var overviewData = new VUOverviewData();
             // From here every helper shares this one offset by ref, so the calls below must stay
             // in exactly this order to follow the byte layout.
-            int offset = startOffset;
+            int offset = startPosition;
 
             // Parse certificates and data
             overviewData.MemberStateCertificate = ParseCertificate(data, ref offset);

@@ -60,28 +60,28 @@ namespace VUTechnicalDataParsingUtilities
         /// Parses VU technical data from a binary response.
         /// </summary>
         /// <param name="data">Binary data containing VU technical data information.</param>
-        /// <param name="startOffset">Starting position in the data array.</param>
+        /// <param name="startPosition">Starting position in the data array.</param>
         /// <returns>Parsed VU technical data object and new offset position.</returns>
-        public static (VUTechnicalData technicalData, int newOffset) Parse(byte[] data, int startOffset)
+        public static (VUTechnicalData technicalData, int nextPosition) Parse(byte[] data, int startPosition)
         {
             // Any exception thrown by a field reader, such as a bounds ArgumentException, lands in
-            // the catch below and yields (null, startOffset). Callers therefore detect failure by
+            // the catch below and yields (null, startPosition). Callers therefore detect failure by
             // the null object, not by the returned offset.
             try
             {
                 // The minimum of 265 bytes from GetMinimumSize is compared with the whole array
-                // length, not with the bytes remaining after startOffset. Shortfalls beyond that
+                // length, not with the bytes remaining after startPosition. Shortfalls beyond that
                 // are caught by the per-field bounds checks and end in the catch.
                 if (data == null || data.Length < GetMinimumSize())
                 {
                     Console.WriteLine($"VUTechnicalDataParser.Parse: Input data is too short. Expected minimum {GetMinimumSize()} bytes, got {data?.Length ?? 0}");
-                    return (null, startOffset);
+                    return (null, startPosition);
                 }
 
                 var technicalData = new VUTechnicalData();
                 // One running offset is shared by the three readers below. They must run in this
                 // order because each starts exactly where the previous one stopped.
-                int offset = startOffset;
+                int offset = startPosition;
                 
                 // Parse VUIdentification
                 technicalData.VUIdentification = ParseVUIdentification(data, ref offset);
@@ -100,7 +100,7 @@ namespace VUTechnicalDataParsingUtilities
                     technicalData.Signature = ParseSignature(data, ref offset);
                 }
                 
-                // With one calibration record and startOffset 2, the offset ends at 2 + 116
+                // With one calibration record and startPosition 2, the offset ends at 2 + 116
                 // (identification) + 20 (sensor) + 1 (count) + 167 (record) + 128 (signature) =
                 // 434.
                 return (technicalData, offset);
@@ -108,7 +108,7 @@ namespace VUTechnicalDataParsingUtilities
             catch (Exception ex)
             {
                 Console.WriteLine($"VUTechnicalDataParser.Parse: Error parsing VU technical data: {ex.Message}");
-                return (null, startOffset);
+                return (null, startPosition);
             }
         }
         
@@ -117,7 +117,7 @@ namespace VUTechnicalDataParsingUtilities
         /// </summary>
         /// <param name="hexString">Hex string containing VU technical data information.</param>
         /// <returns>Parsed VU technical data object.</returns>
-        public static (VUTechnicalData technicalData, int newOffset) Parse(string hexString)
+        public static (VUTechnicalData technicalData, int nextPosition) Parse(string hexString)
         {
             try
             {
@@ -133,12 +133,12 @@ namespace VUTechnicalDataParsingUtilities
                 byte[] data = HexStringToByteArray(hexString);
                 
                 // VU technical data starts with a two-byte tag, skip these bytes
-                int startOffset = 2; // Skip the tag
+                int startPosition = 2; // Skip the tag
                 
                 // Skipping two bytes matches the 0x76, 0x05 tag that GetBinaryDataInDDD writes, so
                 // hex of that output parses back. The input must therefore start with those two
                 // tag bytes, or the first two data bytes are lost.
-                return Parse(data, startOffset);
+                return Parse(data, startPosition);
             }
             catch (Exception ex)
             {
