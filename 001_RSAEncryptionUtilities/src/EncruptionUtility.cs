@@ -39,11 +39,11 @@ public class EncruptionUtility
     {
         var rsaManager = new RSAEncryptionManager();
         
+        Console.WriteLine("Starting generating Public and Private encryption keys ...");
+        rsaManager.generateAndWriteKeysToFile();
+        Console.WriteLine("Completed generating Public and Private encryption keys.");
+
         unitTest();
 
-        Console.WriteLine("Starting generating Public and Private encryption keys ...");
-        
-        Console.WriteLine("Completed generating Public and Private encryption keys.");
-        
     }
 }

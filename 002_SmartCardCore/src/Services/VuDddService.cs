@@ -73,9 +73,10 @@ namespace SmartCard.Core.Services
         {
             try
             {
-                // Use VUDddFileHandler to read the file (supports Base64 decoding)
+                // Use VUDddFileHandler to read the file (supports Base64 decoding); it reads the path
+                // whenever that is not empty, so the path is handed on only when no Base64 is given
                 var vuDddHandler = new VUDddFileHandler();
-                byte[] fileData = vuDddHandler.ReadVUDddFile(filePath, base64Content);
+                byte[] fileData = vuDddHandler.ReadVUDddFile(string.IsNullOrEmpty(base64Content) ? filePath : string.Empty, base64Content);
 
                 if (fileData == null)
                 {

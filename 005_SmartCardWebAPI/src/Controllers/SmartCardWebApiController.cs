@@ -36,6 +36,7 @@ namespace SmartCardWebAPI.Controllers
     /// Key Endpoints:
     /// - DownloadAllFromCard: Download driver card data + driver activities
     /// - CheckStatusOfCardAndReadBasicInfo: Quick card status check + basic info
+    /// - ParseCardDddFile / ParseVuDddFile: Decode a card or vehicle unit DDD file (path or Base64)
     /// </remarks>
     [Route("api/[controller]")]
     [ApiController]
@@ -328,5 +329,107 @@ namespace SmartCardWebAPI.Controllers
             _logger.Information("SmartCardWebApiController.CheckStatusOfCardAndReadBasicInfo: Completed successfully");
             return Ok(cardInfo);
         }
+
+        /// <summary>
+        /// Parses a card DDD file given by path or as Base64 content
+        /// </summary>
+        /// <param name="token">RSA authentication token from 'token' header</param>
+        /// <param name="request">Path of the .ddd file or its Base64 encoded content (used instead of the path when given)</param>
+        /// <returns>HTTP 200 OK with the decoded card data shaped by card type, or error status</returns>
+        /// <remarks>
+        /// Error Responses:
+        /// - ErrorCode "FILE_READ_FAILED": File missing, not a .ddd file, bad Base64 or broken blocks (HTTP 400)
+        /// - ErrorCode "PARSE_DATA_FAILED": No application identification (EF 0501) or undecodable data
+        /// - ErrorCode "CARD_TYPE_INVALID": Card type is not supported
+        /// </remarks>
+        [HttpPost("ParseCardDddFile")]
+        [ProducesResponseType(typeof(object), 200)]
+        [ProducesResponseType(typeof(ErrorResponse), 500)]
+        public IActionResult ParseCardDddFile([FromHeader] string token, [FromBody] CardDddRequest request)
+        {
+            _logger.Information("SmartCardWebApiController.ParseCardDddFile: Starting...");
+
+            var tokenRejected = RejectInvalidToken(token, nameof(ParseCardDddFile));
+            if (tokenRejected != null)
+            {
+                return tokenRejected;
+            }
+
+            var esmService = new ESMService();
+            var (readSuccess, rawData, readError) = esmService.ReadDDDFile(request.FilePathWithName, request.Base64EncodedFileContent);
+            if (!readSuccess)
+            {
+                return StatusCode(DddErrorStatusCode(readError), readError);
+            }
+
+            var (success, cardData, error) = esmService.ProcessDDDData(rawData);
+            if (!success)
+            {
+                return StatusCode(DddErrorStatusCode(error), error);
+            }
+
+            _logger.Information("SmartCardWebApiController.ParseCardDddFile: Completed successfully");
+            return Ok(cardData);
+        }
+
+        /// <summary>
+        /// Parses a vehicle unit (VU) DDD file given by path or as Base64 content
+        /// </summary>
+        /// <param name="token">RSA authentication token from 'token' header</param>
+        /// <param name="request">Path of the VU .ddd file or its Base64 encoded content (used instead of the path when given)</param>
+        /// <returns>HTTP 200 OK with overview, activities, events and faults, detailed speed and technical data, or error status</returns>
+        /// <remarks>
+        /// Error Responses:
+        /// - ErrorCode "FILE_READ_FAILED": File missing, bad Base64 or not a VU download (HTTP 400)
+        /// - ErrorCode "PARSE_DATA_FAILED": VU data could not be decoded
+        /// </remarks>
+        [HttpPost("ParseVuDddFile")]
+        [ProducesResponseType(typeof(object), 200)]
+        [ProducesResponseType(typeof(ErrorResponse), 500)]
+        public IActionResult ParseVuDddFile([FromHeader] string token, [FromBody] VuDddRequest request)
+        {
+            _logger.Information("SmartCardWebApiController.ParseVuDddFile: Starting...");
+
+            var tokenRejected = RejectInvalidToken(token, nameof(ParseVuDddFile));
+            if (tokenRejected != null)
+            {
+                return tokenRejected;
+            }
+
+            var (success, vuData, error) = _vuDddService.ProcessVUDddFile(request.FilePathWithName, request.Base64EncodedFileContent);
+            if (!success)
+            {
+                return StatusCode(DddErrorStatusCode(error), error);
+            }
+
+            _logger.Information("SmartCardWebApiController.ParseVuDddFile: Completed successfully");
+            return Ok(vuData);
+        }
+
+        /// <summary>
+        /// Checks the RSA token and gives the 511 AUTH_INVALID_TOKEN response when it fails, or null when it passes
+        /// </summary>
+        private IActionResult? RejectInvalidToken(string token, string location)
+        {
+            try { checkRSAToken(token); }
+            catch (Exception ex)
+            {
+                var correlationId = Guid.NewGuid().ToString("N");
+                _logger.Error(ex, location + ": token validation failed. CorrelationId={CorrelationId}", correlationId);
+                return StatusCode(511, new ErrorResponse { ErrorCode = "AUTH_INVALID_TOKEN", Message = "Invalid security token", Details = new { CorrelationId = correlationId, Location = location } });
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// HTTP status for a DDD file error: the request's file or content is at fault for a read failure
+        /// </summary>
+        private static int DddErrorStatusCode(ErrorResponse error) => error.ErrorCode switch
+        {
+            "FILE_READ_FAILED" => 400,
+            "PARSE_DATA_FAILED" => 500,
+            "CARD_TYPE_INVALID" => 500,
+            _ => 500
+        };
     }
 }
