@@ -45,12 +45,11 @@ namespace CardIccParsingUtilities {
     
                 // Parse Clock Stop (1 byte)
                 string clockStop = BitConverter.ToString(hexBytes, readPointer, CLOCK_STOP_SIZE);
-                // The serial number that follows is read by ToUInt32 in host byte order. On a
-                // little-endian host, 01 00 00 00 gives 1, with byte 1 as the lowest byte.
+                // The serial number that follows is read big-endian: 00 00 00 01 gives 1.
                 readPointer += CLOCK_STOP_SIZE;
                 
                 // Parse Extended Serial Number
-                uint serialNumber = BitConverter.ToUInt32(hexBytes, readPointer);
+                uint serialNumber = System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(hexBytes.AsSpan(readPointer));
                 readPointer += SERIAL_NUMBER_SIZE;
                 
                 // Month/year keeps both bytes as hex text, so 0x03 0x24 becomes "0324". Type is a

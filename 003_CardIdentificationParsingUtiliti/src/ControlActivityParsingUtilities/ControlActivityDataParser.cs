@@ -38,13 +38,13 @@ namespace ControlActivityParsingUtilities
                 }
 
                 int offset = 0;
-                // The three time values are read with BitConverter straight from the array, so
-                // host byte order applies, and they stay as raw seconds in the record. The control
-                // type byte is kept as two uppercase hex digits, so 0x10 becomes "10".
+                // The three time values are read big-endian straight from the array and stay as
+                // raw seconds in the record. The control type byte is kept as two uppercase hex
+                // digits, so 0x10 becomes "10".
                 return new CardControlActivityDataRecord
                 {
                     ControlType = bytes[offset].ToString("X2"),
-                    ControlTime = BitConverter.ToUInt32(bytes, offset + CONTROL_TYPE_SIZE),
+                    ControlTime = System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(bytes.AsSpan(offset + CONTROL_TYPE_SIZE)),
                     ControlCardNumber = new FullCardNumber
                     {
                         CardType = bytes[offset + CONTROL_TYPE_SIZE + TIME_SIZE],
@@ -53,10 +53,10 @@ namespace ControlActivityParsingUtilities
                     },
                     ControlVehicleRegistration = ParseVehicleRegistration(bytes,
                         offset + CONTROL_TYPE_SIZE + TIME_SIZE + CARD_TYPE_SIZE + NATION_SIZE + GetCardNumberSize()),
-                    ControlDownloadPeriodBegin = BitConverter.ToUInt32(bytes,
-                        offset + CONTROL_TYPE_SIZE + TIME_SIZE + CARD_TYPE_SIZE + NATION_SIZE + GetCardNumberSize() + GetVehicleRegistrationSize()),
-                    ControlDownloadPeriodEnd = BitConverter.ToUInt32(bytes,
-                        offset + CONTROL_TYPE_SIZE + TIME_SIZE + CARD_TYPE_SIZE + NATION_SIZE + GetCardNumberSize() + GetVehicleRegistrationSize() + TIME_SIZE)
+                    ControlDownloadPeriodBegin = System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(bytes.AsSpan(
+                        offset + CONTROL_TYPE_SIZE + TIME_SIZE + CARD_TYPE_SIZE + NATION_SIZE + GetCardNumberSize() + GetVehicleRegistrationSize())),
+                    ControlDownloadPeriodEnd = System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(bytes.AsSpan(
+                        offset + CONTROL_TYPE_SIZE + TIME_SIZE + CARD_TYPE_SIZE + NATION_SIZE + GetCardNumberSize() + GetVehicleRegistrationSize() + TIME_SIZE))
                 };
             }
             catch (Exception ex)

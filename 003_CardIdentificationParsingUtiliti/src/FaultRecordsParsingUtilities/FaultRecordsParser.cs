@@ -43,14 +43,12 @@ namespace FaultRecordsParsingUtilities
                     for (int offset = 0; offset + RECORD_SIZE <= bytes.Length; offset += RECORD_SIZE)
                     {
                         // Only whole 24-byte slices are read, so for 50 bytes two records are
-                        // built and the last 2 bytes are ignored. BitConverter reads each time in
-                        // the host's byte order, least significant byte first on a little-endian
-                        // host.
+                        // built and the last 2 bytes are ignored. Each time is read big-endian.
                         FaultRecord record = new FaultRecord
                         {
                             FaultType = bytes[offset].ToString("X2"),
-                            FaultBeginTime = BitConverter.ToUInt32(bytes, offset + FAULT_TYPE_SIZE),
-                            FaultEndTime = BitConverter.ToUInt32(bytes, offset + FAULT_TYPE_SIZE + TIME_SIZE),
+                            FaultBeginTime = System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(bytes.AsSpan(offset + FAULT_TYPE_SIZE)),
+                            FaultEndTime = System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(bytes.AsSpan(offset + FAULT_TYPE_SIZE + TIME_SIZE)),
                             FaultVehicleRegistration = new VehicleRegistrationIdentification
                             {
                                 VehicleRegistrationNation = bytes[offset + FAULT_TYPE_SIZE + TIME_SIZE + TIME_SIZE],

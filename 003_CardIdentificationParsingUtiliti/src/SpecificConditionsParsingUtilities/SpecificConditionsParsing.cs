@@ -40,11 +40,10 @@ namespace SpecificConditionsParsingUtilities
                     if (offset + RECORD_SIZE > hexString.Length / 2)
                         break;
 
-                    // BitConverter reads the time in the host's byte order, whereas ParseTimeReal
-                    // in CardIdentificationParser reverses the four bytes before converting.
+                    // The time is read big-endian, like ParseTimeReal in CardIdentificationParser.
                     SpecificConditionRecord record = new SpecificConditionRecord
                     {
-                        EntryTime = BitConverter.ToUInt32(bytes, offset),
+                        EntryTime = System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(bytes.AsSpan(offset)),
                         SpecificConditionType = bytes[offset + ENTRY_TIME_SIZE]
                     };
 

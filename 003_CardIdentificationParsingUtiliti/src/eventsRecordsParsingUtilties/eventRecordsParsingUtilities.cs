@@ -49,12 +49,12 @@ namespace eventsRecordsParsingUtilties
                     for (int offset = 0; offset + RECORD_SIZE <= bytes.Length; offset += RECORD_SIZE)
                     {
                         // Only whole slices are read: offset + 24 must fit, so a trailing partial
-                        // slice is ignored. BitConverter reads both times in host byte order.
+                        // slice is ignored. Both times are read big-endian.
                         EventRecord record = new EventRecord
                         {
                             EventType = bytes[offset].ToString("X2"),
-                            EventBeginTime = BitConverter.ToUInt32(bytes, offset + EVENT_TYPE_SIZE),
-                            EventEndTime = BitConverter.ToUInt32(bytes, offset + EVENT_TYPE_SIZE + TIME_SIZE),
+                            EventBeginTime = System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(bytes.AsSpan(offset + EVENT_TYPE_SIZE)),
+                            EventEndTime = System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(bytes.AsSpan(offset + EVENT_TYPE_SIZE + TIME_SIZE)),
                             VehicleRegistrationIdentification = new VehicleRegistrationIdentification
                             {
                                 VehicleRegistrationNation = bytes[offset + EVENT_TYPE_SIZE + TIME_SIZE + TIME_SIZE],
