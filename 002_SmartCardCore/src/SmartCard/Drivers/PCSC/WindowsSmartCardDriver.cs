@@ -21,7 +21,7 @@ public class WindowsSmartCardDriver : ISmartCardDriver
     /// <summary>
     /// Setting naming the folder that downloaded .ddd files are saved in.
     /// </summary>
-    public const string DddFilesPathSetting = "SmartCard:DddFilesPath";
+    private const string DddFilesPathSetting = "SmartCard:DddFilesPath";
 
     /// <summary>
     /// Bytes asked for by each READ BINARY.
