@@ -5,6 +5,7 @@ using SmartCard.Drivers.PCSC;
 
 namespace SmartCard.Tests;
 
+/// <summary>Tests that use the one virtual reader, or write or read the key pair in SmartCardWebAPI/ssl, run one at a time.</summary>
 [CollectionDefinition(Name, DisableParallelization = true)]
 public class CardReaderCollection
 {
@@ -37,7 +38,7 @@ public class CardReaderTests : IDisposable
         return new SmartCardService(new WindowsSmartCardDriver(new PcscSmartCardDriver(logger), logger, configuration), logger);
     }
 
-    private static Dictionary<string, string> Blocks(string cardFile) =>
+    internal static Dictionary<string, string> Blocks(string cardFile) =>
         new DddFileHandler().ReadRawData(cardFile).Where(b => b.Value != "").ToDictionary();
 
     private static Dictionary<string, string> DownloadedBlocks(object data) =>

@@ -4,11 +4,7 @@ using RSAEncryptionUtilities;
 
 namespace SmartCard.Tests;
 
-/// <summary>Tests that write or read the key pair in SmartCardWebAPI/ssl share this collection, so none runs while another rewrites the keys.</summary>
-[CollectionDefinition("Keys", DisableParallelization = true)]
-public class KeysCollection { }
-
-[Collection("Keys")]
+[Collection(CardReaderCollection.Name)]
 public class RsaTests
 {
     [Fact]

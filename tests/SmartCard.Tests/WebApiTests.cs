@@ -30,7 +30,7 @@ public class WebApiFactory : WebApplicationFactory<SmartCardWebApiController>
         JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
 }
 
-[Collection("Keys")]
+[Collection(CardReaderCollection.Name)]
 public class WebApiTests : IClassFixture<WebApiFactory>
 {
     private readonly WebApiFactory _api;
@@ -82,6 +82,21 @@ public class WebApiTests : IClassFixture<WebApiFactory>
 
         Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
         Assert.Equal("FILE_READ_FAILED", (await WebApiFactory.JsonOf(response)).GetProperty("errorCode").GetString());
+    }
+
+    [Fact]
+    public async Task CardEndpoints_ReadAndDownloadTheCardOnTheReader()
+    {
+        using var card = new CardStandInProcess(TestPaths.DriverCard, "");
+
+        var basicInfo = await _api.PostAsync("CheckStatusOfCardAndReadBasicInfo");
+        var download = await _api.PostAsync("DownloadAllFromCard", null, ("saveToDisk", "false"));
+
+        Assert.Equal(HttpStatusCode.OK, basicInfo.StatusCode);
+        Assert.Equal("01", (await WebApiFactory.JsonOf(basicInfo)).GetProperty("typeOfTachographCard").GetString());
+        Assert.Equal(HttpStatusCode.OK, download.StatusCode);
+        var dddContent = (await WebApiFactory.JsonOf(download)).GetProperty("dddFileContent").GetString();
+        Assert.Equal(CardReaderTests.Blocks(TestPaths.DriverCard), new DddFileHandler().ReadRawData(null, dddContent));
     }
 
     [Fact]
