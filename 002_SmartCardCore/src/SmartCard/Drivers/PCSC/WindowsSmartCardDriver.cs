@@ -91,8 +91,9 @@ public class WindowsSmartCardDriver : ISmartCardDriver
                 return (false, null, error);
             }
 
-            _logger.LogInformation("WindowsSmartCardDriver.CheckCardStatus: Card type {cardType}", data.Substring(0, 2));
-            return (true, data.Substring(0, 2), null);
+            string cardType = data.Substring(0, 2);
+            _logger.LogInformation("WindowsSmartCardDriver.CheckCardStatus: Card type {cardType}", cardType);
+            return (true, cardType, null);
         }
         finally
         {
