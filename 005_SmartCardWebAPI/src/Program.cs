@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Server.Kestrel.Core;
+using Microsoft.Extensions.Hosting.WindowsServices;
 using NSwag;
 using NSwag.Generation.AspNetCore;
 using NSwag.Generation.Processors.Security;
@@ -47,7 +48,7 @@ namespace SmartCardWebAPI
         /// 
         /// Windows Service Support:
         /// - UseWindowsService() enables running as a Windows Service
-        /// - Application detects service mode via Host.Properties
+        /// - Application detects service mode via WindowsServiceHelpers.IsWindowsService()
         /// - Logs to same file location regardless of run mode
         /// </remarks>
         private static void Main(string[] args)
@@ -123,7 +124,7 @@ namespace SmartCardWebAPI
 
             var app = builder.Build();
 
-            var isWindowsService = builder.Host.Properties.ContainsKey("IsWindowsService") && (bool)builder.Host.Properties["IsWindowsService"]!;
+            var isWindowsService = WindowsServiceHelpers.IsWindowsService();
 
             Log.Information($"SmartCardWebAPI starting in {(isWindowsService ? "Windows Service" : "Console")} mode");
 

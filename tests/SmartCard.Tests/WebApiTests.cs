@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using RSAEncryptionUtilities;
 using SmartCardWebAPI.Controllers;
@@ -112,6 +113,14 @@ public class WebApiTests : IClassFixture<WebApiFactory>
 
         Assert.Equal((HttpStatusCode)511, response.StatusCode);
         Assert.Equal("AUTH_INVALID_TOKEN", (await WebApiFactory.JsonOf(response)).GetProperty("errorCode").GetString());
+    }
+
+    [Fact]
+    public async Task GenerateToken_OutsideDevelopment_HandsOutNoToken()
+    {
+        var client = _api.WithWebHostBuilder(builder => builder.UseEnvironment("Production")).CreateClient();
+
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("api/SmartCardWebApi/GenerateToken")).StatusCode);
     }
 
     [Fact]

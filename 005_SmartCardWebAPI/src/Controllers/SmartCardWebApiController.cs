@@ -15,7 +15,7 @@ namespace SmartCardWebAPI.Controllers
     /// </summary>
     /// <remarks>
     /// Authentication Flow:
-    /// 1. Client calls GenerateToken to create encrypted token
+    /// 1. Client calls GenerateToken to create encrypted token (development only; elsewhere the client makes it)
     /// 2. Token contains: opportunityid (GUID) + currenttime
     /// 3. Client passes token in 'token' header for subsequent requests
     /// 4. Server validates token using RSA decryption
@@ -73,10 +73,15 @@ namespace SmartCardWebAPI.Controllers
         /// Token format (before encryption): "opportunityid={GUID}&amp;currenttime={yyyy-MM-dd HH:mm:ss}"
         /// Token is encrypted using the private key
         /// Client must pass this token in subsequent API requests via 'token' header
+        /// Handed out only in development, as this endpoint asks for no credentials; elsewhere it gives 404
+        /// and the client makes the token itself with the public key, as the key tool does
         /// </remarks>
         [HttpGet("GenerateToken")]
-        public IActionResult DownloadAllFromCard()
+        public IActionResult DownloadAllFromCard([FromServices] IWebHostEnvironment environment)
         {
+            if (!environment.IsDevelopment())
+                return NotFound();
+
             return Ok(GenerateToken());
         }
 
