@@ -19,7 +19,7 @@ namespace RSAEncryptionUtilities
 
         public void generateAndWriteKeysToFile()
         {
-            RSACryptoServiceProvider rsaCSP = new RSACryptoServiceProvider(RSA_ENCRYPTION_KEY_SIZE);
+            using RSACryptoServiceProvider rsaCSP = new RSACryptoServiceProvider(RSA_ENCRYPTION_KEY_SIZE);
 
             RSAParameters privateKey = rsaCSP.ExportParameters(true);
             RSAParameters publicKey = rsaCSP.ExportParameters(false);
@@ -125,6 +125,7 @@ namespace RSAEncryptionUtilities
             catch (Exception ex)
             {
                 Console.WriteLine("Error writing key to file: " + ex.Message);
+                throw;
             }
         }
 
