@@ -84,6 +84,27 @@ public class VuDddTests
     }
 
     [Fact]
+    public void GetVUDddFileInfo_LooksForCardFileIdsOnlyInBlockHeaders()
+    {
+        // The first odometer value, 414012 km (06 51 3C), becomes 336188 km (05 21 3C): card file 0521's ID
+        var bytes = File.ReadAllBytes(Example);
+        Assert.Equal([0x06, 0x51, 0x3C], bytes[1575..1578]);
+        bytes[1575] = 0x05;
+        bytes[1576] = 0x21;
+        var file = Path.Combine(Path.GetTempPath(), $"VehicleUnit_odometer_{Guid.NewGuid():N}.ddd");
+        File.WriteAllBytes(file, bytes);
+        try
+        {
+            Assert.Equal("true", At(Json(new VUDddService().GetVUDddFileInfo(file).Info), "IsVuDddFile"));
+            Assert.Equal("false", At(Json(new VUDddService().GetVUDddFileInfo(TestPaths.DriverCard).Info), "IsVuDddFile"));
+        }
+        finally
+        {
+            File.Delete(file);
+        }
+    }
+
+    [Fact]
     public void ProcessVUDddFile_FailsOnAShortOrMissingFile()
     {
         var service = new VUDddService();

@@ -3,7 +3,7 @@
  * unit or a driver card. ReadVUDddFile takes a path or base64 text and checks the bytes for size
  * and repeated values before returning them. Every failure is logged to the console and returned
  * as null instead of being thrown. DetectVUDddFile reads up to the first 4096 bytes and applies
- * three tests in order: card file ID byte pairs, total size, then words in the file name. The
+ * three tests in order: card file IDs in block headers, total size, then words in the file name. The
  * first test that decides ends the search. GetFileInfo formats file metadata as text.
  */
 using System;
@@ -266,8 +266,8 @@ namespace VUDddParsingUtilities
                 // If these patterns are found, it's likely a Card DDD, not VU DDD
                 if (ContainsEFTagPatterns(headerData))
                 {
-                    // The card byte-pair test runs first, so a large file containing one of these
-                    // pairs is still classed as a card file.
+                    // The card block header test runs first, so a large file whose block headers
+                    // name one of these files is still classed as a card file.
                     System.Console.WriteLine($"DetectVUDddFile: File contains EF tag patterns, likely Card DDD");
                     return false; // Card DDD
                 }
@@ -338,11 +338,10 @@ namespace VUDddParsingUtilities
             // Look for FID headers in the data
             foreach (var pattern in efPatterns)
             {
-                // Each two-byte pair is searched at every offset, not only at block header
-                // positions. A pair can therefore match inside a payload or inside a header's
-                // length bytes; for example, data 00 05 22 matches 0522 at offset 1. The first hit
-                // returns true, and the whole search costs at most twelve passes over the data.
-                for (int i = 0; i <= data.Length - pattern.Length; i++)
+                // Each two-byte pair is compared only at block header positions: the walk starts at
+                // offset 0 and steps over each block's header and data by its big-endian length, so
+                // a pair inside a payload does not match. The first hit returns true.
+                for (int i = 0; i <= data.Length - 5; i += 5 + (data[i + 3] << 8 | data[i + 4]))
                 {
                     bool match = true;
                     for (int j = 0; j < pattern.Length; j++)
@@ -362,7 +361,7 @@ namespace VUDddParsingUtilities
                 }
             }
 
-            // None of the twelve pairs occurs anywhere in the bytes given.
+            // None of the twelve pairs opens a block header in the bytes given.
             return false;
         }
     }
