@@ -319,7 +319,8 @@ namespace SmartCard.Core.Services
 
         /// <summary>
         /// Reads every file listed for the card type into a tag-keyed dictionary and turns it into
-        /// DDD content. There is no try/finally here, so each early return calls Disconnect itself.
+        /// DDD content. There is no try/finally here, so each early return calls Disconnect itself,
+        /// and a catch disconnects before passing an exception on.
         /// A workshop card without a PIN is refused. saveToDisk controls only whether a file is
         /// written; the Base64 payload is produced either way.
         /// </summary>
@@ -349,129 +350,141 @@ namespace SmartCard.Core.Services
                 });
             }
 
-            // Read ICC
-            var (iccReadSuccess, iccRawData, iccDigitalSignature, iccError) = _driver.ReadFile(0x00, 0x02);
-
-            // Failures of the three mandatory reads return the driver's error object unchanged.
-            // Disconnect comes first because nothing later releases the connection.
-            if (!iccReadSuccess)
+            // An exception from a read, the PIN check or the card type below is passed on only
+            // after the card is disconnected, as the returns inside do it.
+            Dictionary<string, string> rawData;
+            string cardType;
+            try
             {
-                _driver.Disconnect();
-                return (false, null, iccError);
-            }
+                // Read ICC
+                var (iccReadSuccess, iccRawData, iccDigitalSignature, iccError) = _driver.ReadFile(0x00, 0x02);
 
-            // Read Identification
-            var (identReadSuccess, identRawData, identDigitalSignature, identError) = _driver.ReadFile(0x00, 0x05);
-
-            if (!identReadSuccess)
-            {
-                _driver.Disconnect();
-                return (false, null, identError);
-            }
-
-            // Read Application Identification
-            var (appIdReadSuccess, appIdRawData, appIdDigitalSignature, appIdError) = _driver.ReadFile(0x05, 0x01, verifySignature: true);
-
-            // 0x0501 is read with verifySignature: true, unlike the two reads above, so a
-            // signature it returns can be stored beside the data.
-            if (!appIdReadSuccess)
-            {
-                _driver.Disconnect();
-                return (false, null, appIdError);
-            }
-
-            // Initialize raw data dictionary
-            var rawData = new Dictionary<string, string>
-        {
-            { "0x0002", iccRawData },
-            { "0x0005", identRawData },
-            { "0x0501", appIdRawData }
-        };
-
-            // Add Application ID signature if available
-            if (!string.IsNullOrEmpty(appIdDigitalSignature))
-            {
-                // Signatures are stored under the file tag plus "_DS": the data sits under
-                // "0x0501" and its signature under "0x0501_DS". A null or empty signature adds no
-                // key.
-                rawData["0x0501_DS"] = appIdDigitalSignature;
-            }
-
-            // Determine card type
-            var cardType = appIdRawData.Substring(0, 2);
-
-            // The card type comes from the first two characters of the 0x0501 data. No try
-            // surrounds this code, so a string shorter than two characters lets Substring's
-            // exception reach the caller.
-            if (cardType == "02")
-            {
-                // Workshop cards MUST have a PIN code
-                if (string.IsNullOrEmpty(userPinCode))
+                // Failures of the three mandatory reads return the driver's error object unchanged.
+                // Disconnect comes first because nothing later releases the connection.
+                if (!iccReadSuccess)
                 {
-                    // Every early return from here on disconnects first, matching the reads above.
+                    _driver.Disconnect();
+                    return (false, null, iccError);
+                }
+
+                // Read Identification
+                var (identReadSuccess, identRawData, identDigitalSignature, identError) = _driver.ReadFile(0x00, 0x05);
+
+                if (!identReadSuccess)
+                {
+                    _driver.Disconnect();
+                    return (false, null, identError);
+                }
+
+                // Read Application Identification
+                var (appIdReadSuccess, appIdRawData, appIdDigitalSignature, appIdError) = _driver.ReadFile(0x05, 0x01, verifySignature: true);
+
+                // 0x0501 is read with verifySignature: true, unlike the two reads above, so a
+                // signature it returns can be stored beside the data.
+                if (!appIdReadSuccess)
+                {
+                    _driver.Disconnect();
+                    return (false, null, appIdError);
+                }
+
+                // Initialize raw data dictionary
+                rawData = new Dictionary<string, string>
+            {
+                { "0x0002", iccRawData },
+                { "0x0005", identRawData },
+                { "0x0501", appIdRawData }
+            };
+
+                // Add Application ID signature if available
+                if (!string.IsNullOrEmpty(appIdDigitalSignature))
+                {
+                    // Signatures are stored under the file tag plus "_DS": the data sits under
+                    // "0x0501" and its signature under "0x0501_DS". A null or empty signature adds no
+                    // key.
+                    rawData["0x0501_DS"] = appIdDigitalSignature;
+                }
+
+                // Determine card type
+                cardType = appIdRawData.Substring(0, 2);
+
+                // The card type comes from the first two characters of the 0x0501 data. A string
+                // shorter than two characters lets Substring's exception reach the caller, after
+                // the catch below disconnects.
+                if (cardType == "02")
+                {
+                    // Workshop cards MUST have a PIN code
+                    if (string.IsNullOrEmpty(userPinCode))
+                    {
+                        // Every early return from here on disconnects first, matching the reads above.
+                        _driver.Disconnect();
+                        return (false, null, new ErrorResponse
+                        {
+                            ErrorCode = "AUTH_MISSING_PIN",
+                            Message = "PIN code is required for Workshop Card access",
+                            Details = new { CardType = cardType }
+                        });
+                    }
+
+                    // The PIN is verified before ReadCardFiles, so the workshop files are read in the
+                    // verified session.
+                    var (pinSuccess, pinData, pinError) = _driver.VerifyPin(userPinCode);
+                    if (!pinSuccess)
+                    {
+                        _driver.Disconnect();
+                        //pinError.Details is formatted as follows: 0x63CN N is the retry counter (0..15)
+                        if (pinError.Details != null && pinError.Details.ToString().Contains("63C"))
+                        {
+                            // Status text containing "63C" gets its own code,
+                            // AUTH_INVALID_PIN_WITH_COUNTER, and carries attemptCounter from
+                            // GetLastCharOfSW. Other failures, or a null Details, fall through to
+                            // plain AUTH_INVALID_PIN.
+                            return (false, null, new ErrorResponse
+                            {
+                                ErrorCode = "AUTH_INVALID_PIN_WITH_COUNTER",
+                                Message = "Failed to verify PIN code for Workshop Card access(see attemptCounter)",
+                                Details = new { CardType = "02", attemptCounter = GeneralParsingUtilities.GetLastCharOfSW(pinError.Details.ToString())}
+                            });
+                        }
+                        return (false, null, new ErrorResponse
+                        {
+                            ErrorCode = "AUTH_INVALID_PIN",
+                            Message = "Failed to verify PIN code for Workshop Card access",
+                            Details = new { CardType = "02" }
+                        });
+                    }
+                }
+
+                // Read all card files
+                if (!ReadCardFiles(cardType, rawData))
+                {
+                    // On this path the card is released before the error is returned; rawData is
+                    // simply discarded.
                     _driver.Disconnect();
                     return (false, null, new ErrorResponse
                     {
-                        ErrorCode = "AUTH_MISSING_PIN",
-                        Message = "PIN code is required for Workshop Card access",
+                        ErrorCode = "CARD_READ_FAILED",
+                        Message = "Failed to read all required files from card",
                         Details = new { CardType = cardType }
                     });
                 }
 
-                // The PIN is verified before ReadCardFiles, so the workshop files are read in the
-                // verified session.
-                var (pinSuccess, pinData, pinError) = _driver.VerifyPin(userPinCode);
-                if (!pinSuccess)
-                {
-                    _driver.Disconnect();
-                    //pinError.Details is formatted as follows: 0x63CN N is the retry counter (0..15)
-                    if (pinError.Details != null && pinError.Details.ToString().Contains("63C"))
-                    {
-                        // Status text containing "63C" gets its own code,
-                        // AUTH_INVALID_PIN_WITH_COUNTER, and carries attemptCounter from
-                        // GetLastCharOfSW. Other failures, or a null Details, fall through to
-                        // plain AUTH_INVALID_PIN.
-                        return (false, null, new ErrorResponse
-                        {
-                            ErrorCode = "AUTH_INVALID_PIN_WITH_COUNTER",
-                            Message = "Failed to verify PIN code for Workshop Card access(see attemptCounter)",
-                            Details = new { CardType = "02", attemptCounter = GeneralParsingUtilities.GetLastCharOfSW(pinError.Details.ToString())}
-                        });
-                    }
-                    return (false, null, new ErrorResponse
-                    {
-                        ErrorCode = "AUTH_INVALID_PIN",
-                        Message = "Failed to verify PIN code for Workshop Card access",
-                        Details = new { CardType = "02" }
-                    });
-                }
-            }
-
-            // Read all card files
-            if (!ReadCardFiles(cardType, rawData))
-            {
-                // On this path the card is released before the error is returned; rawData is
-                // simply discarded.
+                // The card is released once all reads are done. Everything after this works only on
+                // the in-memory dictionary, and files that failed in ReadCardFiles are just absent
+                // from it, so a partial dictionary still goes on to DDD generation.
                 _driver.Disconnect();
-                return (false, null, new ErrorResponse
-                {
-                    ErrorCode = "CARD_READ_FAILED",
-                    Message = "Failed to read all required files from card",
-                    Details = new { CardType = cardType }
-                });
             }
-
-            // The card is released once all reads are done. Everything after this works only on
-            // the in-memory dictionary, and files that failed in ReadCardFiles are just absent
-            // from it, so a partial dictionary still goes on to DDD generation.
-            _driver.Disconnect();
+            catch
+            {
+                _driver.Disconnect();
+                throw;
+            }
 
             // Generate DDD content in memory
             string dddContent = null;
             try
             {
-                // A generation failure is only logged. dddContent stays null, and the method still
-                // reports success with DddFileContent null.
+                // A generation failure is logged and returned as an error, so no success carries
+                // DddFileContent null.
                 var dddHandler = new DddFileHandler();
                 var dddBytes = dddHandler.GenerateDddContentInMemory(rawData);
                 // Converting to Base64 lets the binary DDD bytes travel as text in the anonymous
@@ -481,6 +494,12 @@ namespace SmartCard.Core.Services
             catch (Exception ex)
             {
                 _logger.LogWarning("Failed to generate DDD content: " + ex.Message, Array.Empty<object>());
+                return (false, null, new ErrorResponse
+                {
+                    ErrorCode = "UNEXPECTED_ERROR",
+                    Message = "Failed to generate DDD content",
+                    Details = new { Location = nameof(DownloadAllFromCard), Error = ex.Message }
+                });
             }
 
             // Save to disk if requested

@@ -22,12 +22,13 @@ public class PcscSmartCardDriver : IDisposable
     /// </summary>
     private readonly IContextFactory _contextFactory;
     /// <summary>
-    /// Null until Initialize succeeds and again after Disconnect; IsInitialized is derived only
-    /// from this field.
+    /// Null until Initialize succeeds and again after Disconnect or a failed re-establishment;
+    /// IsInitialized is derived only from this field.
     /// </summary>
     private ISCardContext? _context;
     /// <summary>
-    /// Overwritten for each reader Connect tries, and cleared by Disconnect.
+    /// Overwritten for each reader Connect tries, once a connected one is released, and cleared by
+    /// Disconnect.
     /// </summary>
     private ICardReader? _reader;
     private readonly ILogger _logger;
@@ -130,8 +131,8 @@ public class PcscSmartCardDriver : IDisposable
                 _logger.LogWarning("PcscSmartCardDriver.GetReadersList: No readers found, reinitializing context...");
                 ReinitializeContext();
                 
-                // Try again with new context
-                readers = _context.GetReaders();
+                // Try again with new context; none when it could not be established
+                readers = _context?.GetReaders() ?? [];
                 if (readers == null || readers.Length == 0)
                 {
                     _logger.LogWarning("PcscSmartCardDriver.GetReadersList: Still no readers after reinitialization");
@@ -162,6 +163,9 @@ public class PcscSmartCardDriver : IDisposable
         try
         {
             _context?.Dispose();
+            // Clearing the field keeps IsInitialized false if the following Establish throws, so
+            // the next call starts fresh instead of using the released context.
+            _context = null;
             _context = _contextFactory.Establish(SCardScope.System);
             _logger.LogInformation("PcscSmartCardDriver: Context reinitialized successfully");
         }
@@ -211,6 +215,13 @@ public class PcscSmartCardDriver : IDisposable
             // Try to connect to the first available reader
             try
             {
+                // A reader still open from an earlier Connect is released before the loop
+                // overwrites the field, so its card handle is not left open.
+                if (_reader != null && _reader.IsConnected)
+                {
+                    _reader.Disconnect(SCardReaderDisposition.Reset);
+                }
+
                 // Readers are tried in the order they are listed; a PCSCException on one reader is
                 // logged and the loop moves on, and the first connected reader wins.
                 for (int i = 0; i < readers.Length; i++)
@@ -241,6 +252,14 @@ public class PcscSmartCardDriver : IDisposable
                     catch (PCSCException readerEx)
                     {
                         _logger.LogError("PcscSmartCardDriver.Connect: Failed to connect to reader {readerName} with {exMessage}", readers[i], readerEx.Message);
+
+                        // A reader that connected before its ATR read failed is released, and its
+                        // name is not kept.
+                        _connectedReaderName = null;
+                        if (_reader != null && _reader.IsConnected)
+                        {
+                            _reader.Disconnect(SCardReaderDisposition.Reset);
+                        }
                     }
                 }
 
