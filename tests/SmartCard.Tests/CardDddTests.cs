@@ -44,6 +44,15 @@ public class CardDddTests
             .Select(part => number.GetProperty(part).GetString())));
     }
 
+    [Fact]
+    public void DriverLicenceNumberPaddedWithFFGivesTheNumber()
+    {
+        var raw = _esm.ReadDDDFile(TestPaths.DriverCard).rawData;
+        // "B072RRE2I55" and five bytes of the 0xFF padding the licence number field defines
+        raw["0x0521"] = raw["0x0521"][..^10] + "FFFFFFFFFF";
+        Assert.Equal("B072RRE2I55", Process(raw)["EF_Driving_Licence_Info"].GetProperty("DrivingLicenceNumber").GetString());
+    }
+
     public static TheoryData<string, string, string> BadInputs => new()
     {
         { null, Base64("0002000004" + "03010203"), "PARSE_DATA_FAILED" },                // no 0501 block

@@ -70,15 +70,15 @@ namespace CardDrivingLicenceInformationParsingUtilities
             // Validate IA5String characters
             if (!ValidateIA5String(bytes, offset, length))
             {
-                // Thrown for any byte above 127; Parse catches it and returns null for the whole
-                // record.
+                // Thrown for any byte above 127 other than the 0xFF padding; Parse catches it and
+                // returns null for the whole record.
                 throw new FormatException("Licence number contains invalid IA5String characters");
             }
 
             // Check for 0xFF padding
             byte[] fieldBytes = new byte[length];
             Array.Copy(bytes, offset, fieldBytes, 0, length);
-            // A field made only of NUL or '?' bytes gives an empty string.
+            // A field made only of 0xFF, NUL or '?' bytes gives an empty string.
             if (fieldBytes.All(b => b == 0xFF || b == 0x00 || b == 0x3F))
                 return "";
 
@@ -91,8 +91,8 @@ namespace CardDrivingLicenceInformationParsingUtilities
         {
             for (int i = 0; i < length; i++)
             {
-                // IA5String must only contain ASCII characters (0-127)
-                if (data[start + i] > 127)
+                // IA5String must only contain ASCII characters (0-127), or the 0xFF padding
+                if (data[start + i] > 127 && data[start + i] != 0xFF)
                     return false;
             }
 

@@ -304,9 +304,9 @@ namespace CardIdentificationParsingUtilities
         }
 
         /// <summary>
-        /// Follows the same rules as the licence number parser. Bytes above 127 throw, and a field
-        /// of only NUL or '?' bytes gives an empty string. Otherwise NUL, space, 'ÿ' and '?' are
-        /// trimmed from both ends.
+        /// Follows the same rules as the licence number parser. Bytes above 127 other than the 0xFF
+        /// padding throw, and a field of only 0xFF, NUL or '?' bytes gives an empty string.
+        /// Otherwise NUL, space, 'ÿ' and '?' are trimmed from both ends.
         /// </summary>
         private static string ParseIA5String(byte[] bytes, int offset, int length)
         {
@@ -331,8 +331,8 @@ namespace CardIdentificationParsingUtilities
         {
             for (int i = 0; i < length; i++)
             {
-                // IA5String must only contain ASCII characters (0-127)
-                if (data[start + i] > 127)
+                // IA5String must only contain ASCII characters (0-127), or the 0xFF padding
+                if (data[start + i] > 127 && data[start + i] != 0xFF)
                     return false;
             }
 
