@@ -39,6 +39,7 @@ public class VuDddTests
             ("VU_Overview.VUControlActivityData.VUControlActivityRecords.2.ControlCardNumber.CardNumber", "\"DK00000011730001\""),
             ("VU_Activities.1.TimeReal", "\"2025-03-13T00:00:00Z\""),
             ("VU_Activities.1.VUCardIWData.VUCardIWRecords.1.CardHolderName.HolderSurname.Value", "\"KOWALSKI\""),
+            ("VU_Activities.1.VUCardIWData.VUCardIWRecords.1.CardExpiryDate", "\"2026-06-30T00:00:00Z\""),
             ("VU_Activities.1.VUActivityDailyData.ActivityChangeInfos.4.Activity", "3"),
             ("VU_Activities.1.VUActivityDailyData.ActivityChangeInfos.4.TimeOfChange", "312"),
             ("VU_Activities.1.VUPlaceDailyWorkPeriodData.VUPlaceDailyWorkPeriodRecords.2.PlaceRecord.VehicleOdometerValue", "414012"),

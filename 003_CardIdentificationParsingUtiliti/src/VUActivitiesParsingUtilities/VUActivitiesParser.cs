@@ -231,6 +231,16 @@ public static class VUActivitiesParser
     }
 
     /// <summary>
+    /// Converts a Datef calendar date to bytes
+    /// </summary>
+    private static byte[] DatefToBytes(DateTime date)
+    {
+        // Four packed decimal bytes, two digits each, for yyyy, MM and dd: 2029-08-31 is written
+        // as 20 29 08 31. The time of day is dropped.
+        return Convert.FromHexString(date.ToString("yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture));
+    }
+
+    /// <summary>
     /// Converts odometer short value to bytes
     /// </summary>
     private static byte[] OdometerShortToBytes(int odometer)
@@ -273,7 +283,7 @@ public static class VUActivitiesParser
     private static byte[] VUCardIWRecordToBytes(VUCardIWRecord record)
     {
         // Each record takes 129 bytes in the order ParseVUCardIWRecord reads them: 72 name, 18
-        // card number, 4 and 4 time, 3 odometer, 1 slot, 4 time, 3 odometer, 19 previous vehicle
+        // card number, 4 date, 4 time, 3 odometer, 1 slot, 4 time, 3 odometer, 19 previous vehicle
         // and 1 flag byte.
         var bytes = new List<byte>();
 
@@ -284,7 +294,7 @@ public static class VUActivitiesParser
         bytes.AddRange(FullCardNumberToBytes(record.FullCardNumber));
 
         // Card expiry date (4 bytes)
-        bytes.AddRange(TimeRealToBytes(record.CardExpiryDate));
+        bytes.AddRange(DatefToBytes(record.CardExpiryDate));
 
         // Card insertion time (4 bytes)
         bytes.AddRange(TimeRealToBytes(record.CardInsertionTime));
@@ -632,6 +642,25 @@ public static class VUActivitiesParser
     }
 
     /// <summary>
+    /// Parses Datef from 4 packed decimal bytes
+    /// </summary>
+    private static DateTime ParseDatef(byte[] data, ref int offset)
+    {
+        if (offset + 4 > data.Length)
+        {
+            throw new ArgumentException($"Not enough bytes for Datef at offset {offset}");
+        }
+
+        // Each nibble is one decimal digit, so the hex text of the bytes is the date as yyyyMMdd:
+        // 20 29 08 31 gives 2029-08-31 UTC. A nibble above 9, or a month or day that DateTime
+        // rejects, throws.
+        var digits = Convert.ToHexString(data, offset, 4);
+        offset += 4;
+
+        return new DateTime(int.Parse(digits[..4]), int.Parse(digits[4..6]), int.Parse(digits[6..]), 0, 0, 0, DateTimeKind.Utc);
+    }
+
+    /// <summary>
     /// Parses odometer short from 3 bytes
     /// </summary>
     private static int ParseOdometerShort(byte[] data, ref int offset)
@@ -711,7 +740,7 @@ public static class VUActivitiesParser
             record.FullCardNumber = ParseFullCardNumber(data, ref offset);
 
             // Card expiry date (4 bytes)
-            record.CardExpiryDate = ParseTimeReal(data, ref offset);
+            record.CardExpiryDate = ParseDatef(data, ref offset);
 
             // Card insertion time (4 bytes)
             record.CardInsertionTime = ParseTimeReal(data, ref offset);
