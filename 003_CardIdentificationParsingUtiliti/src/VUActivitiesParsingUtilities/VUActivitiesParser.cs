@@ -701,9 +701,8 @@ public static class VUActivitiesParser
             VUCardIWRecords = new List<VUCardIWRecord>()
         };
 
-        // A failed record stops the loop with a warning. The list then holds fewer entries than
-        // NoOfVUCardIWRecords, and offset has already moved past whatever the failed record read
-        // before it threw.
+        // A failed record fails the whole parse: offset has already moved past whatever the failed
+        // record read before it threw, so the sections after it would be read out of place.
         for (int i = 0; i < noOfRecords; i++)
         {
             var record = ParseVUCardIWRecord(data, ref offset);
@@ -713,8 +712,7 @@ public static class VUActivitiesParser
             }
             else
             {
-                Console.WriteLine($"Warning: Failed to parse card I/W record {i + 1} at offset {offset}");
-                break;
+                throw new ArgumentException($"Failed to parse card I/W record {i + 1} at offset {offset}");
             }
         }
 
@@ -729,8 +727,8 @@ public static class VUActivitiesParser
         try
         {
             // Reads fields in the same order that VUCardIWRecordToBytes writes them. Any exception
-            // from a helper is caught below and returned as null, so the caller ends its loop
-            // instead of failing the whole parse.
+            // from a helper is caught below and returned as null, which the caller turns into a
+            // failure of the whole parse.
             var record = new VUCardIWRecord();
 
             // Card holder name (72 bytes)
@@ -1038,8 +1036,8 @@ public static class VUActivitiesParser
             VUPlaceDailyWorkPeriodRecords = new List<VUPlaceDailyWorkPeriodRecord>()
         };
 
-        // A failed place record ends the loop, as in the card loop, with offset left wherever the
-        // failed read stopped.
+        // A failed place record fails the whole parse, as in the card loop, because offset is left
+        // wherever the failed read stopped.
         for (int i = 0; i < noOfPlaceRecords; i++)
         {
             var record = ParseVUPlaceDailyWorkPeriodRecord(data, ref offset);
@@ -1049,8 +1047,7 @@ public static class VUActivitiesParser
             }
             else
             {
-                Console.WriteLine($"Warning: Failed to parse place record {i + 1} at offset {offset}");
-                break;
+                throw new ArgumentException($"Failed to parse place record {i + 1} at offset {offset}");
             }
         }
 

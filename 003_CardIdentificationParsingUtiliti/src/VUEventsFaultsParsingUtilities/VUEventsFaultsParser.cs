@@ -507,9 +507,8 @@ namespace VUEventsFaultsParsingUtilities
         }
 
         /// <summary>
-        /// Reads the count byte, then that many 82-byte fault records. A record that fails stops
-        /// the loop, so the list can hold fewer records than NoOfVUFaults, which keeps the count as
-        /// read.
+        /// Reads the count byte, then that many 82-byte fault records. A failed record fails the
+        /// whole parse, so the following sections are never read from inside it.
         /// </summary>
         private static VUFaultData ParseVUFaultData(byte[] data, ref int offset)
         {
@@ -534,11 +533,9 @@ namespace VUEventsFaultsParsingUtilities
                 }
                 else
                 {
-                    // If parsing a record fails, break to avoid infinite loop
-                    Console.WriteLine($"Warning: Failed to parse fault record {i + 1} at offset {offset}");
                     // The offset stays wherever the failed record stopped, possibly partway
-                    // through it, and the following sections start reading from there.
-                    break;
+                    // through it, so the following sections cannot be read from there.
+                    throw new ArgumentException($"Failed to parse fault record {i + 1} at offset {offset}");
                 }
 
                 if (data[offset] == 0x76 && data[offset] == 0x73)
@@ -577,15 +574,15 @@ namespace VUEventsFaultsParsingUtilities
             catch (Exception ex)
             {
                 Console.WriteLine($"Error parsing VUFaultRecord at offset {offset}: {ex.Message}");
-                // Returning null tells the section loop to stop; the exception itself does not
-                // propagate.
+                // Returning null tells the section loop to fail the parse; the exception itself
+                // does not propagate.
                 return null;
             }
         }
 
         /// <summary>
         /// Same count-then-records pattern as the fault section, using 83-byte event records and
-        /// stopping at the first record that fails.
+        /// failing the parse at the first record that cannot be read.
         /// </summary>
         private static VUEventData ParseVUEventData(byte[] data, ref int offset)
         {
@@ -610,8 +607,7 @@ namespace VUEventsFaultsParsingUtilities
                 }
                 else
                 {
-                    Console.WriteLine($"Warning: Failed to parse event record {i + 1} at offset {offset}");
-                    break;
+                    throw new ArgumentException($"Failed to parse event record {i + 1} at offset {offset}");
                 }
             }
 
@@ -680,7 +676,7 @@ namespace VUEventsFaultsParsingUtilities
         }
 
         /// <summary>
-        /// A count byte, then 31-byte records; a failing record ends the loop as in the other
+        /// A count byte, then 31-byte records; a failing record fails the parse as in the other
         /// sections.
         /// </summary>
         private static VUOverSpeedingEventData ParseVUOverSpeedingEventData(byte[] data, ref int offset)
@@ -706,8 +702,7 @@ namespace VUEventsFaultsParsingUtilities
                 }
                 else
                 {
-                    Console.WriteLine($"Warning: Failed to parse overspeed event record {i + 1} at offset {offset}");
-                    break;
+                    throw new ArgumentException($"Failed to parse overspeed event record {i + 1} at offset {offset}");
                 }
             }
 
@@ -769,8 +764,7 @@ namespace VUEventsFaultsParsingUtilities
                 }
                 else
                 {
-                    Console.WriteLine($"Warning: Failed to parse time adjustment record {i + 1} at offset {offset}");
-                    break;
+                    throw new ArgumentException($"Failed to parse time adjustment record {i + 1} at offset {offset}");
                 }
             }
 
@@ -978,7 +972,7 @@ namespace VUEventsFaultsParsingUtilities
             sb.AppendLine("===================================");
             
             // The header counts come from the NoOf fields, while the detail sections below loop
-            // over the parsed lists, so after a stopped record loop the two can differ.
+            // over the parsed lists, which Parse fills to those counts.
             sb.AppendLine($"├─ VU Faults: {eventsFaults.VUFaultData.NoOfVUFaults}");
             sb.AppendLine($"├─ VU Events: {eventsFaults.VUEventData.NoOfVUEvents}");
             sb.AppendLine($"├─ Overspeed Events: {eventsFaults.VUOverSpeedingEventData.NoOfVUOverSpeedingEvents}");

@@ -779,9 +779,9 @@ namespace VUTechnicalDataParsingUtilities
             // Parse calibration records
             for (int i = 0; i < noOfRecords; i++)
             {
-                // When a record fails, offset is left partway into that record and the loop stops.
-                // NoOfVUCalibrationRecords keeps the declared count, which can then exceed the
-                // list's Count, and Parse looks for the signature from wherever offset stopped.
+                // When a record fails, offset is left partway into that record, so the whole parse
+                // fails rather than return fewer records than NoOfVUCalibrationRecords and look for
+                // the signature from wherever offset stopped.
                 var record = ParseVUCalibrationRecord(data, ref offset);
                 if (record != null)
                 {
@@ -789,8 +789,7 @@ namespace VUTechnicalDataParsingUtilities
                 }
                 else
                 {
-                    Console.WriteLine($"Warning: Failed to parse calibration record {i+1} at offset {offset}");
-                    break;
+                    throw new ArgumentException($"Failed to parse calibration record {i+1} at offset {offset}");
                 }
             }
             
@@ -1249,8 +1248,8 @@ namespace VUTechnicalDataParsingUtilities
             // Calibration Records Details
             if (technicalData.VUCalibrationData.VUCalibrationRecords.Count > 0)
             {
-                // The history lists only the records actually parsed, which can be fewer than the
-                // count printed above after a record fails.
+                // The history lists the records in the list, which Parse fills to the count
+                // printed above.
                 sb.AppendLine("\nCalibration History:");
                 
                 for (int i = 0; i < technicalData.VUCalibrationData.VUCalibrationRecords.Count; i++)
