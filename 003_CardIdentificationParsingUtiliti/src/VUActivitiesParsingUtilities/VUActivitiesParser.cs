@@ -45,12 +45,11 @@ public static class VUActivitiesParser
         // detect failure by a null result and an offset that did not move.
         try
         {
-            // The test compares the length of the whole array, not the bytes left after
-            // startPosition, against the fixed value from GetMinimumSize. Shorter input logs a
-            // message and returns without throwing.
-            if (data == null || data.Length < GetMinimumSize())
+            // The test compares the bytes left after startPosition against the fixed value from
+            // GetMinimumSize. Shorter input logs a message and returns without throwing.
+            if (data == null || data.Length - startPosition < GetMinimumSize())
             {
-                Console.WriteLine($"VUActivitiesParser.Parse: Input data is too short. Expected minimum {GetMinimumSize()} bytes, got {data?.Length ?? 0}");
+                Console.WriteLine($"VUActivitiesParser.Parse: Input data is too short. Expected minimum {GetMinimumSize()} bytes, got {data?.Length - startPosition ?? 0}");
                 return (null, startPosition);
             }
 
@@ -1190,9 +1189,10 @@ public static class VUActivitiesParser
     /// </summary>
     private static int GetMinimumSize()
     {
-        // Parse compares this value against the whole input array length before it reads any
-        // section.
-        return 144;
+        // Parse compares this value against the bytes left after startPosition before it reads
+        // any section: 4 time and 3 odometer bytes and the four counts (2 + 2 + 1 + 2), with no
+        // records and without the optional signature.
+        return 14;
     }
 
     #endregion

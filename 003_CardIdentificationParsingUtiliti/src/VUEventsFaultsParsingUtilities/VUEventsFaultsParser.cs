@@ -55,11 +55,10 @@ namespace VUEventsFaultsParsingUtilities
             // control field runs past the end.
             try
             {
-                // The minimum is compared with the length of the whole array, not with the bytes
-                // left after startPosition.
-                if (data == null || data.Length < GetMinimumSize())
+                // The minimum is compared with the bytes left after startPosition.
+                if (data == null || data.Length - startPosition < GetMinimumSize())
                 {
-                    Console.WriteLine($"VUEventsFaultsParser.Parse: Input data is too short. Expected minimum {GetMinimumSize()} bytes, got {data?.Length ?? 0}");
+                    Console.WriteLine($"VUEventsFaultsParser.Parse: Input data is too short. Expected minimum {GetMinimumSize()} bytes, got {data?.Length - startPosition ?? 0}");
                     return (null, startPosition);
                 }
 
@@ -948,12 +947,13 @@ namespace VUEventsFaultsParsingUtilities
         }
 
         /// <summary>
-        /// Only Parse(byte[]) uses this value, comparing it with the full array length.
+        /// Only Parse(byte[]) uses this value, comparing it with the bytes left after startPosition.
         /// </summary>
         private static int GetMinimumSize()
         {
-            // Minimum size for a meaningful VUEventsFaults block
-            return 141;
+            // Minimum size for a meaningful VUEventsFaults block: 1 + 1 + 9 + 1 + 1 with every list
+            // empty, without the optional signature
+            return 13;
         }
 
         /// <summary>

@@ -69,12 +69,12 @@ namespace VUTechnicalDataParsingUtilities
             // the null object, not by the returned offset.
             try
             {
-                // The minimum of 265 bytes from GetMinimumSize is compared with the whole array
-                // length, not with the bytes remaining after startPosition. Shortfalls beyond that
-                // are caught by the per-field bounds checks and end in the catch.
-                if (data == null || data.Length < GetMinimumSize())
+                // The minimum of 137 bytes from GetMinimumSize is compared with the bytes remaining
+                // after startPosition. Shortfalls beyond that are caught by the per-field bounds
+                // checks and end in the catch.
+                if (data == null || data.Length - startPosition < GetMinimumSize())
                 {
-                    Console.WriteLine($"VUTechnicalDataParser.Parse: Input data is too short. Expected minimum {GetMinimumSize()} bytes, got {data?.Length ?? 0}");
+                    Console.WriteLine($"VUTechnicalDataParser.Parse: Input data is too short. Expected minimum {GetMinimumSize()} bytes, got {data?.Length - startPosition ?? 0}");
                     return (null, startPosition);
                 }
 
@@ -1182,9 +1182,9 @@ namespace VUTechnicalDataParsingUtilities
         }
         
         /// <summary>
-        /// Sums to 265 bytes: the layout with zero calibration records plus the signature. The
-        /// software version and installation date are listed separately here but together form the
-        /// 8-byte software identification.
+        /// Sums to 137 bytes: the layout with zero calibration records, without the optional
+        /// signature. The software version and installation date are listed separately here but
+        /// together form the 8-byte software identification.
         /// </summary>
         private static int GetMinimumSize()
         {
@@ -1199,8 +1199,7 @@ namespace VUTechnicalDataParsingUtilities
                    8 +                       // Sensor serial number
                    8 +                       // Sensor approval number
                    4 +                       // Sensor pairing date
-                   1 +                       // Number of calibration records
-                   128;                      // Signature
+                   1;                        // Number of calibration records
         }
         
         /// <summary>
