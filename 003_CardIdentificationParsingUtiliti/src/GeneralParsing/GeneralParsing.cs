@@ -256,8 +256,8 @@ namespace GeneralParsing
             // Handle common empty value indicators first
             byte[] fieldBytes = new byte[length];
             // The field is copied only to test it as a whole: when every byte is 0xFF, 0x00 or
-            // '?', the result is empty. This test runs before the ASCII check below, so a field of
-            // only 0xFF returns empty, while 0xFF mixed with text throws FormatException.
+            // '?', the result is empty. This test runs before the ASCII check below, which lets
+            // the 0xFF padding through, so trailing 0xFF after text is skipped by the loop below.
             Array.Copy(bytes, offset, fieldBytes, 0, length);
 
             // Check for empty field indicators
@@ -267,10 +267,10 @@ namespace GeneralParsing
             var result = new StringBuilder(length);
             bool foundNonSpace = false;
 
-            // First validate all bytes are valid ASCII (0-127)
+            // First validate all bytes are valid ASCII (0-127) or the 0xFF padding
             for (int i = 0; i < length; i++)
             {
-                if (bytes[offset + i] > 127) // MAX_ASCII_VALUE
+                if (bytes[offset + i] > 127 && bytes[offset + i] != 0xFF) // MAX_ASCII_VALUE
                 {
                     throw new FormatException($"Invalid IA5String byte at position {i}: 0x{bytes[offset + i]:X2}");
                 }
