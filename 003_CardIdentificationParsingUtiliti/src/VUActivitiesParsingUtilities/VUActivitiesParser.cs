@@ -45,12 +45,11 @@ public static class VUActivitiesParser
         // detect failure by a null result and an offset that did not move.
         try
         {
-            // The test compares the length of the whole array, not the bytes left after
-            // startPosition, against the fixed value from GetMinimumSize. Shorter input logs a
-            // message and returns without throwing.
-            if (data == null || data.Length < GetMinimumSize())
+            // The test compares the bytes left after startPosition against the fixed value from
+            // GetMinimumSize. Shorter input logs a message and returns without throwing.
+            if (data == null || data.Length - startPosition < GetMinimumSize())
             {
-                Console.WriteLine($"VUActivitiesParser.Parse: Input data is too short. Expected minimum {GetMinimumSize()} bytes, got {data?.Length ?? 0}");
+                Console.WriteLine($"VUActivitiesParser.Parse: Input data is too short. Expected minimum {GetMinimumSize()} bytes, got {data?.Length - startPosition ?? 0}");
                 return (null, startPosition);
             }
 
@@ -231,6 +230,16 @@ public static class VUActivitiesParser
     }
 
     /// <summary>
+    /// Converts a Datef calendar date to bytes
+    /// </summary>
+    private static byte[] DatefToBytes(DateTime date)
+    {
+        // Four packed decimal bytes, two digits each, for yyyy, MM and dd: 2029-08-31 is written
+        // as 20 29 08 31. The time of day is dropped.
+        return Convert.FromHexString(date.ToString("yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture));
+    }
+
+    /// <summary>
     /// Converts odometer short value to bytes
     /// </summary>
     private static byte[] OdometerShortToBytes(int odometer)
@@ -273,7 +282,7 @@ public static class VUActivitiesParser
     private static byte[] VUCardIWRecordToBytes(VUCardIWRecord record)
     {
         // Each record takes 129 bytes in the order ParseVUCardIWRecord reads them: 72 name, 18
-        // card number, 4 and 4 time, 3 odometer, 1 slot, 4 time, 3 odometer, 19 previous vehicle
+        // card number, 4 date, 4 time, 3 odometer, 1 slot, 4 time, 3 odometer, 19 previous vehicle
         // and 1 flag byte.
         var bytes = new List<byte>();
 
@@ -284,7 +293,7 @@ public static class VUActivitiesParser
         bytes.AddRange(FullCardNumberToBytes(record.FullCardNumber));
 
         // Card expiry date (4 bytes)
-        bytes.AddRange(TimeRealToBytes(record.CardExpiryDate));
+        bytes.AddRange(DatefToBytes(record.CardExpiryDate));
 
         // Card insertion time (4 bytes)
         bytes.AddRange(TimeRealToBytes(record.CardInsertionTime));
@@ -632,6 +641,25 @@ public static class VUActivitiesParser
     }
 
     /// <summary>
+    /// Parses Datef from 4 packed decimal bytes
+    /// </summary>
+    private static DateTime ParseDatef(byte[] data, ref int offset)
+    {
+        if (offset + 4 > data.Length)
+        {
+            throw new ArgumentException($"Not enough bytes for Datef at offset {offset}");
+        }
+
+        // Each nibble is one decimal digit, so the hex text of the bytes is the date as yyyyMMdd:
+        // 20 29 08 31 gives 2029-08-31 UTC. A nibble above 9, or a month or day that DateTime
+        // rejects, throws.
+        var digits = Convert.ToHexString(data, offset, 4);
+        offset += 4;
+
+        return new DateTime(int.Parse(digits[..4]), int.Parse(digits[4..6]), int.Parse(digits[6..]), 0, 0, 0, DateTimeKind.Utc);
+    }
+
+    /// <summary>
     /// Parses odometer short from 3 bytes
     /// </summary>
     private static int ParseOdometerShort(byte[] data, ref int offset)
@@ -672,9 +700,8 @@ public static class VUActivitiesParser
             VUCardIWRecords = new List<VUCardIWRecord>()
         };
 
-        // A failed record stops the loop with a warning. The list then holds fewer entries than
-        // NoOfVUCardIWRecords, and offset has already moved past whatever the failed record read
-        // before it threw.
+        // A failed record fails the whole parse: offset has already moved past whatever the failed
+        // record read before it threw, so the sections after it would be read out of place.
         for (int i = 0; i < noOfRecords; i++)
         {
             var record = ParseVUCardIWRecord(data, ref offset);
@@ -684,8 +711,7 @@ public static class VUActivitiesParser
             }
             else
             {
-                Console.WriteLine($"Warning: Failed to parse card I/W record {i + 1} at offset {offset}");
-                break;
+                throw new ArgumentException($"Failed to parse card I/W record {i + 1} at offset {offset}");
             }
         }
 
@@ -700,8 +726,8 @@ public static class VUActivitiesParser
         try
         {
             // Reads fields in the same order that VUCardIWRecordToBytes writes them. Any exception
-            // from a helper is caught below and returned as null, so the caller ends its loop
-            // instead of failing the whole parse.
+            // from a helper is caught below and returned as null, which the caller turns into a
+            // failure of the whole parse.
             var record = new VUCardIWRecord();
 
             // Card holder name (72 bytes)
@@ -711,7 +737,7 @@ public static class VUActivitiesParser
             record.FullCardNumber = ParseFullCardNumber(data, ref offset);
 
             // Card expiry date (4 bytes)
-            record.CardExpiryDate = ParseTimeReal(data, ref offset);
+            record.CardExpiryDate = ParseDatef(data, ref offset);
 
             // Card insertion time (4 bytes)
             record.CardInsertionTime = ParseTimeReal(data, ref offset);
@@ -1009,8 +1035,8 @@ public static class VUActivitiesParser
             VUPlaceDailyWorkPeriodRecords = new List<VUPlaceDailyWorkPeriodRecord>()
         };
 
-        // A failed place record ends the loop, as in the card loop, with offset left wherever the
-        // failed read stopped.
+        // A failed place record fails the whole parse, as in the card loop, because offset is left
+        // wherever the failed read stopped.
         for (int i = 0; i < noOfPlaceRecords; i++)
         {
             var record = ParseVUPlaceDailyWorkPeriodRecord(data, ref offset);
@@ -1020,8 +1046,7 @@ public static class VUActivitiesParser
             }
             else
             {
-                Console.WriteLine($"Warning: Failed to parse place record {i + 1} at offset {offset}");
-                break;
+                throw new ArgumentException($"Failed to parse place record {i + 1} at offset {offset}");
             }
         }
 
@@ -1164,9 +1189,10 @@ public static class VUActivitiesParser
     /// </summary>
     private static int GetMinimumSize()
     {
-        // Parse compares this value against the whole input array length before it reads any
-        // section.
-        return 144;
+        // Parse compares this value against the bytes left after startPosition before it reads
+        // any section: 4 time and 3 odometer bytes and the four counts (2 + 2 + 1 + 2), with no
+        // records and without the optional signature.
+        return 14;
     }
 
     #endregion

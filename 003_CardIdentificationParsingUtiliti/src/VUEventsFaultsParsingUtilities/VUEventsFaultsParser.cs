@@ -55,11 +55,10 @@ namespace VUEventsFaultsParsingUtilities
             // control field runs past the end.
             try
             {
-                // The minimum is compared with the length of the whole array, not with the bytes
-                // left after startPosition.
-                if (data == null || data.Length < GetMinimumSize())
+                // The minimum is compared with the bytes left after startPosition.
+                if (data == null || data.Length - startPosition < GetMinimumSize())
                 {
-                    Console.WriteLine($"VUEventsFaultsParser.Parse: Input data is too short. Expected minimum {GetMinimumSize()} bytes, got {data?.Length ?? 0}");
+                    Console.WriteLine($"VUEventsFaultsParser.Parse: Input data is too short. Expected minimum {GetMinimumSize()} bytes, got {data?.Length - startPosition ?? 0}");
                     return (null, startPosition);
                 }
 
@@ -507,9 +506,8 @@ namespace VUEventsFaultsParsingUtilities
         }
 
         /// <summary>
-        /// Reads the count byte, then that many 82-byte fault records. A record that fails stops
-        /// the loop, so the list can hold fewer records than NoOfVUFaults, which keeps the count as
-        /// read.
+        /// Reads the count byte, then that many 82-byte fault records. A failed record fails the
+        /// whole parse, so the following sections are never read from inside it.
         /// </summary>
         private static VUFaultData ParseVUFaultData(byte[] data, ref int offset)
         {
@@ -534,11 +532,9 @@ namespace VUEventsFaultsParsingUtilities
                 }
                 else
                 {
-                    // If parsing a record fails, break to avoid infinite loop
-                    Console.WriteLine($"Warning: Failed to parse fault record {i + 1} at offset {offset}");
                     // The offset stays wherever the failed record stopped, possibly partway
-                    // through it, and the following sections start reading from there.
-                    break;
+                    // through it, so the following sections cannot be read from there.
+                    throw new ArgumentException($"Failed to parse fault record {i + 1} at offset {offset}");
                 }
 
                 if (data[offset] == 0x76 && data[offset] == 0x73)
@@ -577,15 +573,15 @@ namespace VUEventsFaultsParsingUtilities
             catch (Exception ex)
             {
                 Console.WriteLine($"Error parsing VUFaultRecord at offset {offset}: {ex.Message}");
-                // Returning null tells the section loop to stop; the exception itself does not
-                // propagate.
+                // Returning null tells the section loop to fail the parse; the exception itself
+                // does not propagate.
                 return null;
             }
         }
 
         /// <summary>
         /// Same count-then-records pattern as the fault section, using 83-byte event records and
-        /// stopping at the first record that fails.
+        /// failing the parse at the first record that cannot be read.
         /// </summary>
         private static VUEventData ParseVUEventData(byte[] data, ref int offset)
         {
@@ -610,8 +606,7 @@ namespace VUEventsFaultsParsingUtilities
                 }
                 else
                 {
-                    Console.WriteLine($"Warning: Failed to parse event record {i + 1} at offset {offset}");
-                    break;
+                    throw new ArgumentException($"Failed to parse event record {i + 1} at offset {offset}");
                 }
             }
 
@@ -680,7 +675,7 @@ namespace VUEventsFaultsParsingUtilities
         }
 
         /// <summary>
-        /// A count byte, then 31-byte records; a failing record ends the loop as in the other
+        /// A count byte, then 31-byte records; a failing record fails the parse as in the other
         /// sections.
         /// </summary>
         private static VUOverSpeedingEventData ParseVUOverSpeedingEventData(byte[] data, ref int offset)
@@ -706,8 +701,7 @@ namespace VUEventsFaultsParsingUtilities
                 }
                 else
                 {
-                    Console.WriteLine($"Warning: Failed to parse overspeed event record {i + 1} at offset {offset}");
-                    break;
+                    throw new ArgumentException($"Failed to parse overspeed event record {i + 1} at offset {offset}");
                 }
             }
 
@@ -769,8 +763,7 @@ namespace VUEventsFaultsParsingUtilities
                 }
                 else
                 {
-                    Console.WriteLine($"Warning: Failed to parse time adjustment record {i + 1} at offset {offset}");
-                    break;
+                    throw new ArgumentException($"Failed to parse time adjustment record {i + 1} at offset {offset}");
                 }
             }
 
@@ -954,12 +947,13 @@ namespace VUEventsFaultsParsingUtilities
         }
 
         /// <summary>
-        /// Only Parse(byte[]) uses this value, comparing it with the full array length.
+        /// Only Parse(byte[]) uses this value, comparing it with the bytes left after startPosition.
         /// </summary>
         private static int GetMinimumSize()
         {
-            // Minimum size for a meaningful VUEventsFaults block
-            return 141;
+            // Minimum size for a meaningful VUEventsFaults block: 1 + 1 + 9 + 1 + 1 with every list
+            // empty, without the optional signature
+            return 13;
         }
 
         /// <summary>
@@ -978,7 +972,7 @@ namespace VUEventsFaultsParsingUtilities
             sb.AppendLine("===================================");
             
             // The header counts come from the NoOf fields, while the detail sections below loop
-            // over the parsed lists, so after a stopped record loop the two can differ.
+            // over the parsed lists, which Parse fills to those counts.
             sb.AppendLine($"├─ VU Faults: {eventsFaults.VUFaultData.NoOfVUFaults}");
             sb.AppendLine($"├─ VU Events: {eventsFaults.VUEventData.NoOfVUEvents}");
             sb.AppendLine($"├─ Overspeed Events: {eventsFaults.VUOverSpeedingEventData.NoOfVUOverSpeedingEvents}");

@@ -69,12 +69,12 @@ namespace VUTechnicalDataParsingUtilities
             // the null object, not by the returned offset.
             try
             {
-                // The minimum of 265 bytes from GetMinimumSize is compared with the whole array
-                // length, not with the bytes remaining after startPosition. Shortfalls beyond that
-                // are caught by the per-field bounds checks and end in the catch.
-                if (data == null || data.Length < GetMinimumSize())
+                // The minimum of 137 bytes from GetMinimumSize is compared with the bytes remaining
+                // after startPosition. Shortfalls beyond that are caught by the per-field bounds
+                // checks and end in the catch.
+                if (data == null || data.Length - startPosition < GetMinimumSize())
                 {
-                    Console.WriteLine($"VUTechnicalDataParser.Parse: Input data is too short. Expected minimum {GetMinimumSize()} bytes, got {data?.Length ?? 0}");
+                    Console.WriteLine($"VUTechnicalDataParser.Parse: Input data is too short. Expected minimum {GetMinimumSize()} bytes, got {data?.Length - startPosition ?? 0}");
                     return (null, startPosition);
                 }
 
@@ -779,9 +779,9 @@ namespace VUTechnicalDataParsingUtilities
             // Parse calibration records
             for (int i = 0; i < noOfRecords; i++)
             {
-                // When a record fails, offset is left partway into that record and the loop stops.
-                // NoOfVUCalibrationRecords keeps the declared count, which can then exceed the
-                // list's Count, and Parse looks for the signature from wherever offset stopped.
+                // When a record fails, offset is left partway into that record, so the whole parse
+                // fails rather than return fewer records than NoOfVUCalibrationRecords and look for
+                // the signature from wherever offset stopped.
                 var record = ParseVUCalibrationRecord(data, ref offset);
                 if (record != null)
                 {
@@ -789,8 +789,7 @@ namespace VUTechnicalDataParsingUtilities
                 }
                 else
                 {
-                    Console.WriteLine($"Warning: Failed to parse calibration record {i+1} at offset {offset}");
-                    break;
+                    throw new ArgumentException($"Failed to parse calibration record {i+1} at offset {offset}");
                 }
             }
             
@@ -1183,9 +1182,9 @@ namespace VUTechnicalDataParsingUtilities
         }
         
         /// <summary>
-        /// Sums to 265 bytes: the layout with zero calibration records plus the signature. The
-        /// software version and installation date are listed separately here but together form the
-        /// 8-byte software identification.
+        /// Sums to 137 bytes: the layout with zero calibration records, without the optional
+        /// signature. The software version and installation date are listed separately here but
+        /// together form the 8-byte software identification.
         /// </summary>
         private static int GetMinimumSize()
         {
@@ -1200,8 +1199,7 @@ namespace VUTechnicalDataParsingUtilities
                    8 +                       // Sensor serial number
                    8 +                       // Sensor approval number
                    4 +                       // Sensor pairing date
-                   1 +                       // Number of calibration records
-                   128;                      // Signature
+                   1;                        // Number of calibration records
         }
         
         /// <summary>
@@ -1249,8 +1247,8 @@ namespace VUTechnicalDataParsingUtilities
             // Calibration Records Details
             if (technicalData.VUCalibrationData.VUCalibrationRecords.Count > 0)
             {
-                // The history lists only the records actually parsed, which can be fewer than the
-                // count printed above after a record fails.
+                // The history lists the records in the list, which Parse fills to the count
+                // printed above.
                 sb.AppendLine("\nCalibration History:");
                 
                 for (int i = 0; i < technicalData.VUCalibrationData.VUCalibrationRecords.Count; i++)
