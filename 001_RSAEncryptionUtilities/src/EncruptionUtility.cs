@@ -16,7 +16,7 @@ public class EncruptionUtility
         token = rsaManager.generateToken();
 
         // Encrypting token
-        encryptedTexT = rsaManager.encryptWithPrivateKey(token);
+        encryptedTexT = rsaManager.encryptWithPublicKey(token);
 
 
         Console.WriteLine("TOKEN BEFORE ENCRYPTION: ");
@@ -28,7 +28,7 @@ public class EncruptionUtility
         Console.WriteLine("-------------------------------------------");
 
         // Decrypting token
-        var decryptedText = rsaManager.decryptWithPublicKey(encryptedTexT);
+        var decryptedText = rsaManager.decryptWithPrivateKey(encryptedTexT);
 
         Console.WriteLine("DECRYPTED TOKEN: ");
         Console.WriteLine(decryptedText);

@@ -16,10 +16,10 @@ public class RsaTests
         var manager = new RSAEncryptionManager();
         manager.readKeys();
         var token = manager.generateToken();
-        var encrypted = manager.encryptWithPrivateKey(token);
+        var encrypted = manager.encryptWithPublicKey(token);
 
         Assert.NotEqual(token, encrypted);
-        Assert.Equal(token, manager.decryptWithPublicKey(encrypted));
+        Assert.Equal(token, manager.decryptWithPrivateKey(encrypted));
         Assert.Matches("^opportunityid=[0-9a-f-]{36}&currenttime=\\d{4}-\\d\\d-\\d\\d \\d\\d:\\d\\d:\\d\\d$", token);
     }
 

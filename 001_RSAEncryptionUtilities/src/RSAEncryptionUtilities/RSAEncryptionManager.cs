@@ -40,7 +40,7 @@ namespace RSAEncryptionUtilities
             _publicKeyString = readKeyFromFile(pPublicKeyPath);
             _privateKeyString = readKeyFromFile(pPrivateKeyPath);
         }
-        public String encryptWithPrivateKey(String textToEncrypt)
+        public String encryptWithPublicKey(String textToEncrypt)
         {
             var bytesToEncrypt = Encoding.UTF8.GetBytes(textToEncrypt);
 
@@ -63,7 +63,7 @@ namespace RSAEncryptionUtilities
                 }
             }
         }
-        public String decryptWithPublicKey(String textToDecrypt)
+        public String decryptWithPrivateKey(String textToDecrypt)
         {
             if (string.IsNullOrEmpty(_privateKeyString))
             {

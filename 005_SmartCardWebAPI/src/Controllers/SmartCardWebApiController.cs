@@ -132,7 +132,7 @@ namespace SmartCardWebAPI.Controllers
             string currenttime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
             string content = $"opportunityid={opportunityid:D}&currenttime={currenttime}";
 
-            return rSAEncryptionManager.encryptWithPrivateKey(content);
+            return rSAEncryptionManager.encryptWithPublicKey(content);
         }
 
         /// <summary>
@@ -177,7 +177,7 @@ namespace SmartCardWebAPI.Controllers
 
             rSAEncryptionManager.readKeys(ResolveKeyPath(publicKeyPath), ResolveKeyPath(privateKeyPath));
 
-            string rsaTokenDecrypted = rSAEncryptionManager.decryptWithPublicKey(token);
+            string rsaTokenDecrypted = rSAEncryptionManager.decryptWithPrivateKey(token);
             var queryParameters = HttpUtility.ParseQueryString(rsaTokenDecrypted);
             string? strOpportunityid = queryParameters["opportunityid"];
             string? strCurrenttime = queryParameters["currenttime"];
