@@ -3,20 +3,17 @@ using RSAEncryptionUtilities;
 
 public class EncruptionUtility
 {
-    private static void unitTest()
+    private static void runTokenRoundTrip()
     {
         RSAEncryptionManager rsaManager = new RSAEncryptionManager();
-
-        var token = string.Empty;
-        var encryptedTexT = string.Empty;
 
         // Reading the private and Public keys
         rsaManager.readKeys();
 
-        token = rsaManager.generateToken();
+        var token = rsaManager.generateToken();
 
         // Encrypting token
-        encryptedTexT = rsaManager.encryptWithPublicKey(token);
+        var encryptedText = rsaManager.encryptWithPublicKey(token);
 
 
         Console.WriteLine("TOKEN BEFORE ENCRYPTION: ");
@@ -24,11 +21,11 @@ public class EncruptionUtility
         Console.WriteLine("-------------------------------------------");
 
         Console.WriteLine("ENCRYPTED TOKEN: ");
-        Console.WriteLine(encryptedTexT);
+        Console.WriteLine(encryptedText);
         Console.WriteLine("-------------------------------------------");
 
         // Decrypting token
-        var decryptedText = rsaManager.decryptWithPrivateKey(encryptedTexT);
+        var decryptedText = rsaManager.decryptWithPrivateKey(encryptedText);
 
         Console.WriteLine("DECRYPTED TOKEN: ");
         Console.WriteLine(decryptedText);
@@ -43,7 +40,7 @@ public class EncruptionUtility
         rsaManager.generateAndWriteKeysToFile();
         Console.WriteLine("Completed generating Public and Private encryption keys.");
 
-        unitTest();
+        runTokenRoundTrip();
 
     }
 }
