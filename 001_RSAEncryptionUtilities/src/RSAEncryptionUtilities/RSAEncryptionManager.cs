@@ -49,13 +49,11 @@ namespace RSAEncryptionUtilities
                 try
                 {
                     // client encrypting data with public key issued by server                    
-                    rsa.FromXmlString(_publicKeyString.ToString());
+                    rsa.FromXmlString(_publicKeyString);
 
                     var encryptedData = rsa.Encrypt(bytesToEncrypt, true);
 
-                    var base64Encrypted = Convert.ToBase64String(encryptedData);
-
-                    return base64Encrypted;
+                    return Convert.ToBase64String(encryptedData);
                 }
                 finally
                 {
@@ -89,9 +87,7 @@ namespace RSAEncryptionUtilities
 
                     var resultBytes = rsa.Decrypt(bytesToDecrypt, true);
 
-                    var decryptedData = Encoding.UTF8.GetString(resultBytes);
-
-                    return decryptedData.ToString();
+                    return Encoding.UTF8.GetString(resultBytes);
                 }
                 finally
                 {
@@ -107,7 +103,7 @@ namespace RSAEncryptionUtilities
             var currentTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
 
             StringBuilder sb = new StringBuilder();
-            sb.AppendFormat("opportunityid={0}", opportunityid.ToString());
+            sb.AppendFormat("opportunityid={0}", opportunityid);
             sb.AppendFormat("&currenttime={0}", currentTime);
             return sb.ToString();
         }
@@ -144,11 +140,11 @@ namespace RSAEncryptionUtilities
             }
         }
 
-        private String getKeyString(RSAParameters publicKey)
+        private String getKeyString(RSAParameters key)
         {
             var sw = new StringWriter();
             var xs = new XmlSerializer(typeof(RSAParameters));
-            xs.Serialize(sw, publicKey);
+            xs.Serialize(sw, key);
             return sw.ToString();
         }
     }
