@@ -199,25 +199,23 @@ public class DddFileHandler
         {
             case "0501":
                 // Driver application identification parsing
-                var driverappidentification = ApplicationIdentificationParsingUtilties.DriverApplicationIdentificationParser.Parse(hexString);
-                output.EF_Application_Identification = driverappidentification;
+                output.EF_Application_Identification = ApplicationIdentificationParsingUtilties.DriverApplicationIdentificationParser.Parse(hexString);
                 break;
             // Block 0520 is parsed twice from the same hex, once as card identification and once
             // as holder identification, and both results are stored together.
             case "0520":
                 // Driver card identification parsing
-                var cardidentification = CardIdentificationParsingUtilities.CardIdentificationParser.Parse(hexString, true);
+                var cardIdentification = CardIdentificationParsingUtilities.CardIdentificationParser.Parse(hexString, true);
                 var driverIdentification = CardIdentificationParsingUtilities.DriverCardHolderIdentificationParser.Parse(hexString);
                 output.EF_Identification = new EF_Identification
                 {
-                    CardIdentification = cardidentification,
+                    CardIdentification = cardIdentification,
                     DriverCardHolderIdentification = driverIdentification
                 };
                 break;
             case "0521":
                 // Driving license parsing
-                var parsedDrivingLicenseInfo = CardDrivingLicenceInformationParsingUtilities.CardDrivingLicenceInformationParser.Parse(hexString);
-                output.EF_Driving_Licence_Info = parsedDrivingLicenseInfo;
+                output.EF_Driving_Licence_Info = CardDrivingLicenceInformationParsingUtilities.CardDrivingLicenceInformationParser.Parse(hexString);
                 break;
             case "0502":
                 // Events data parsing
