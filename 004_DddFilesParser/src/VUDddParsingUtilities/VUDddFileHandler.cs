@@ -149,7 +149,7 @@ namespace VUDddParsingUtilities
                 // VU files should have minimum structure with certificates and signatures
                 if (data.Length < 800) // Minimum reasonable size for VU DDD file
                 {
-                    System.Console.WriteLine($"VUDddFileHandler.ValidateVUDddFileStructure: File too small ({data.Length} bytes). Minimum expected: {800} bytes");
+                    System.Console.WriteLine($"VUDddFileHandler.ValidateVUDddFileStructure: File too small ({data.Length} bytes). Minimum expected: 800 bytes");
                     return false;
                 }
 
