@@ -77,7 +77,7 @@ namespace SmartCardWebAPI.Controllers
         /// and the client makes the token itself with the public key, as the key tool does
         /// </remarks>
         [HttpGet("GenerateToken")]
-        public IActionResult DownloadAllFromCard([FromServices] IWebHostEnvironment environment)
+        public IActionResult GenerateToken([FromServices] IWebHostEnvironment environment)
         {
             if (!environment.IsDevelopment())
                 return NotFound();
