@@ -120,19 +120,19 @@ namespace SmartCardWebAPI.Controllers
         {
             var opportunityid = Guid.NewGuid();
 
-            RSAEncryptionManager rSAEncryptionManager = new RSAEncryptionManager();
+            RSAEncryptionManager rsaEncryptionManager = new RSAEncryptionManager();
 
             var publicKeyPath = _configuration["RSA:PublicKeyPath"];
             var privateKeyPath = _configuration["RSA:PrivateKeyPath"];
             if (String.IsNullOrWhiteSpace(publicKeyPath) || String.IsNullOrWhiteSpace(privateKeyPath))
                 throw new InvalidOperationException("RSA key path configuration is missing");
 
-            rSAEncryptionManager.readKeys(ResolveKeyPath(publicKeyPath), ResolveKeyPath(privateKeyPath));
+            rsaEncryptionManager.readKeys(ResolveKeyPath(publicKeyPath), ResolveKeyPath(privateKeyPath));
 
             string currenttime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
             string content = $"opportunityid={opportunityid:D}&currenttime={currenttime}";
 
-            return rSAEncryptionManager.encryptWithPublicKey(content);
+            return rsaEncryptionManager.encryptWithPublicKey(content);
         }
 
         /// <summary>
@@ -165,7 +165,7 @@ namespace SmartCardWebAPI.Controllers
             if (String.IsNullOrWhiteSpace(token))
                 throw new InvalidOperationException("Token is missing");
 
-            RSAEncryptionManager rSAEncryptionManager = new RSAEncryptionManager();
+            RSAEncryptionManager rsaEncryptionManager = new RSAEncryptionManager();
 
             var publicKeyPath = _configuration["RSA:PublicKeyPath"];
             var privateKeyPath = _configuration["RSA:PrivateKeyPath"];
@@ -175,9 +175,9 @@ namespace SmartCardWebAPI.Controllers
                 throw new InvalidOperationException("RSA key path configuration is missing");
             }
 
-            rSAEncryptionManager.readKeys(ResolveKeyPath(publicKeyPath), ResolveKeyPath(privateKeyPath));
+            rsaEncryptionManager.readKeys(ResolveKeyPath(publicKeyPath), ResolveKeyPath(privateKeyPath));
 
-            string rsaTokenDecrypted = rSAEncryptionManager.decryptWithPrivateKey(token);
+            string rsaTokenDecrypted = rsaEncryptionManager.decryptWithPrivateKey(token);
             var queryParameters = HttpUtility.ParseQueryString(rsaTokenDecrypted);
             string? strOpportunityid = queryParameters["opportunityid"];
             string? strCurrenttime = queryParameters["currenttime"];
