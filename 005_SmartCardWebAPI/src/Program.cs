@@ -22,7 +22,7 @@ namespace SmartCardWebAPI
     /// - Read driver card data and activities
     /// - Check smart card status
     /// 
-    /// The application targets .NET 8.0 and uses dependency injection for service management.
+    /// The application targets .NET 10 and uses dependency injection for service management.
     /// Swagger/OpenAPI is enabled in development mode only for security.
     /// </remarks>
     internal class Program

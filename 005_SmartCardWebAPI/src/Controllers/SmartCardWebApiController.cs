@@ -71,7 +71,7 @@ namespace SmartCardWebAPI.Controllers
         /// <returns>HTTP 200 OK with encrypted token string</returns>
         /// <remarks>
         /// Token format (before encryption): "opportunityid={GUID}&amp;currenttime={yyyy-MM-dd HH:mm:ss}"
-        /// Token is encrypted using the private key
+        /// Token is encrypted using the public key
         /// Client must pass this token in subsequent API requests via 'token' header
         /// Handed out only in development, as this endpoint asks for no credentials; elsewhere it gives 404
         /// and the client makes the token itself with the public key, as the key tool does
@@ -144,7 +144,7 @@ namespace SmartCardWebAPI.Controllers
         /// Validation steps:
         /// 1. Check if validation is bypassed in configuration (RSA:bypassTokenValidation=1)
         /// 2. Verify token is not null or empty
-        /// 3. Decrypt token using public key
+        /// 3. Decrypt token using private key
         /// 4. Parse decrypted content for opportunityid and currenttime
         /// 5. Validate that opportunityid is a parseable Guid
         /// 6. Validate that currenttime parses with the expected format
