@@ -565,16 +565,16 @@ namespace SmartCard.Core.Services
 
             // The tuples hold ints, hence the casts to byte for ReadFile; every listed value fits
             // in a byte.
-            foreach (var (file1, file2) in commonFiles)
+            foreach (var (fileIdHigh, fileIdLow) in commonFiles)
             {
-                var readResult = _driver.ReadFile((byte)file1, (byte)file2, verifySignature: true);
+                var readResult = _driver.ReadFile((byte)fileIdHigh, (byte)fileIdLow, verifySignature: true);
                 if (readResult.success)
                 {
                     // X2 gives two uppercase hex digits per byte, so (0x05, 0x20) becomes "0x0520"
                     // and (0xC1, 0x08) becomes "0xC108". These match the literal keys used
                     // elsewhere. The indexer replaces an existing key instead of throwing on a
                     // duplicate.
-                    var tag = $"0x{file1:X2}{file2:X2}";
+                    var tag = $"0x{fileIdHigh:X2}{fileIdLow:X2}";
                     rawData[tag] = readResult.data;
 
                     if (!string.IsNullOrEmpty(readResult.digitalSignature))
@@ -584,7 +584,7 @@ namespace SmartCard.Core.Services
                 }
                 else
                 {
-                    _logger.LogError($"Failed to read file 0x{file1:X2}{file2:X2}");
+                    _logger.LogError($"Failed to read file 0x{fileIdHigh:X2}{fileIdLow:X2}");
                 }
             }
 
@@ -606,12 +606,12 @@ namespace SmartCard.Core.Services
                 (0x05, 0x22)
             };
 
-                foreach (var (file1, file2) in driverFiles)
+                foreach (var (fileIdHigh, fileIdLow) in driverFiles)
                 {
-                    var readResult = _driver.ReadFile((byte)file1, (byte)file2, verifySignature: true);
+                    var readResult = _driver.ReadFile((byte)fileIdHigh, (byte)fileIdLow, verifySignature: true);
                     if (readResult.success)
                     {
-                        var tag = $"0x{file1:X2}{file2:X2}";
+                        var tag = $"0x{fileIdHigh:X2}{fileIdLow:X2}";
                         rawData[tag] = readResult.data;
                         if (!string.IsNullOrEmpty(readResult.digitalSignature))
                         {
@@ -620,7 +620,7 @@ namespace SmartCard.Core.Services
                     }
                     else
                     {
-                        _logger.LogError($"Failed to read file 0x{file1:X2}{file2:X2}");
+                        _logger.LogError($"Failed to read file 0x{fileIdHigh:X2}{fileIdLow:X2}");
                     }
                 }
             }
@@ -655,12 +655,12 @@ namespace SmartCard.Core.Services
                 (0x05, 0x0A)
             };
 
-                foreach (var (file1, file2) in workshopFiles)
+                foreach (var (fileIdHigh, fileIdLow) in workshopFiles)
                 {
-                    var readResult = _driver.ReadFile((byte)file1, (byte)file2, verifySignature: true);
+                    var readResult = _driver.ReadFile((byte)fileIdHigh, (byte)fileIdLow, verifySignature: true);
                     if (readResult.success)
                     {
-                        var tag = $"0x{file1:X2}{file2:X2}";
+                        var tag = $"0x{fileIdHigh:X2}{fileIdLow:X2}";
                         rawData[tag] = readResult.data;
                         if (!string.IsNullOrEmpty(readResult.digitalSignature))
                         {
@@ -669,7 +669,7 @@ namespace SmartCard.Core.Services
                     }
                     else
                     {
-                        _logger.LogError($"Failed to read file 0x{file1:X2}{file2:X2}");
+                        _logger.LogError($"Failed to read file 0x{fileIdHigh:X2}{fileIdLow:X2}");
                     }
                 }
             }
