@@ -2,6 +2,7 @@ using SmartCard.Core.Models;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using GeneralParsing;
 using VUDddParsingUtilities;
 using DddFilesParser;
 using VUOverviewParsingUtilities;
@@ -150,7 +151,7 @@ namespace SmartCard.Core.Services
                 int activityCount = 0;
                 
                 while (currentPos + 1 < vuData.Length && 
-                       vuData[currentPos] == 0x76 && vuData[currentPos + 1] == 0x02)
+                       vuData[currentPos] == VUParsingConstants.VU_SERVICE_ID && vuData[currentPos + 1] == VUParsingConstants.RESPONSE_TYPE_ACTIVITIES)
                 {
                     activityCount++;
                     var activitiesResult = VUActivitiesParser.Parse(vuData, startPosition: currentPos + 2);
@@ -168,7 +169,7 @@ namespace SmartCard.Core.Services
 
                 // Parse Events & Faults section (0x76 0x03)
                 VUEventsFaultsData? eventsFaultsData = null;
-                if (currentPos + 1 < vuData.Length && vuData[currentPos] == 0x76 && vuData[currentPos + 1] == 0x03)
+                if (currentPos + 1 < vuData.Length && vuData[currentPos] == VUParsingConstants.VU_SERVICE_ID && vuData[currentPos + 1] == VUParsingConstants.RESPONSE_TYPE_EVENTS_FAULTS)
                 {
                     var eventsResult = VUEventsFaultsParser.Parse(vuData, startPosition: currentPos + 2);
                     if (eventsResult.eventsFaultsData != null)
@@ -180,7 +181,7 @@ namespace SmartCard.Core.Services
 
                 // Parse Detailed Speed section (0x76 0x04)
                 VUDetailedSpeedData? detailedSpeedData = null;
-                if (currentPos + 1 < vuData.Length && vuData[currentPos] == 0x76 && vuData[currentPos + 1] == 0x04)
+                if (currentPos + 1 < vuData.Length && vuData[currentPos] == VUParsingConstants.VU_SERVICE_ID && vuData[currentPos + 1] == VUParsingConstants.RESPONSE_TYPE_DETAILED_SPEED)
                 {
                     var speedResult = VUDetailedSpeedParser.Parse(vuData, startPosition: currentPos + 2);
                     if (speedResult.detailedSpeedData != null)
@@ -192,7 +193,7 @@ namespace SmartCard.Core.Services
 
                 // Parse Technical Data section (0x76 0x05)
                 VUTechnicalData? technicalData = null;
-                if (currentPos + 1 < vuData.Length && vuData[currentPos] == 0x76 && vuData[currentPos + 1] == 0x05)
+                if (currentPos + 1 < vuData.Length && vuData[currentPos] == VUParsingConstants.VU_SERVICE_ID && vuData[currentPos + 1] == VUParsingConstants.RESPONSE_TYPE_TECHNICAL_DATA)
                 {
                     var technicalResult = VUTechnicalDataParser.Parse(vuData, startPosition: currentPos + 2);
                     if (technicalResult.technicalData != null)
