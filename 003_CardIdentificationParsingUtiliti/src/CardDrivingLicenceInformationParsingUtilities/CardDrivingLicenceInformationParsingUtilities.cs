@@ -22,9 +22,7 @@ namespace CardDrivingLicenceInformationParsingUtilities
                 byte[] bytes = new byte[hexString.Length / 2];
                 for (int i = 0; i < hexString.Length; i += 2)
                 {
-                    // The radix argument is LICENCE_NUMBER_SIZE, which is 16, so the conversion is
-                    // hexadecimal; changing that constant would change the radix as well.
-                    bytes[i / 2] = Convert.ToByte(hexString.Substring(i, 2), LICENCE_NUMBER_SIZE);
+                    bytes[i / 2] = Convert.ToByte(hexString.Substring(i, 2), 16);
                 }
 
                 // Fields sit at fixed positions: the name block at 0 to 35, the nation at 36 and

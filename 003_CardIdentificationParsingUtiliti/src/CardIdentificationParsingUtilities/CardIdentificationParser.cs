@@ -25,9 +25,7 @@ namespace CardIdentificationParsingUtilities
                 byte[] bytes = new byte[hexString.Length / 2];
                 for (int i = 0; i < hexString.Length; i += 2)
                 {
-                    // The radix argument is CARD_NUMBER_TOTAL_SIZE, which is 16, so the conversion
-                    // is hexadecimal.
-                    bytes[i / 2] = Convert.ToByte(hexString.Substring(i, 2), CARD_NUMBER_TOTAL_SIZE);
+                    bytes[i / 2] = Convert.ToByte(hexString.Substring(i, 2), 16);
                 }
 
                 // The offset stays 0, and each field is found by summing sizes: card number at 1,
