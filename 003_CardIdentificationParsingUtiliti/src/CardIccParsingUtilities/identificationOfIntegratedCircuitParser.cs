@@ -83,9 +83,7 @@ namespace CardIccParsingUtilities {
                 // number.
                 readPointer += COUNTRY_CODE_SIZE;
                 
-                // This local holds only the module embedder bytes; it fills ModuleEmbedder, not
-                // the whole EmbedderIcAssemblerId object.
-                string embedderIcAssemblerId = BitConverter.ToString(hexBytes, readPointer, MODULE_EMBEDDER_SIZE).Replace("-", "");
+                string moduleEmbedder = BitConverter.ToString(hexBytes, readPointer, MODULE_EMBEDDER_SIZE).Replace("-", "");
                 readPointer += MODULE_EMBEDDER_SIZE;
 
                 string manufacturerInformation = BitConverter.ToString(hexBytes, readPointer, MANUFACTURER_INFO_SIZE);
@@ -113,7 +111,7 @@ namespace CardIccParsingUtilities {
                     EmbedderIcAssemblerId = new EmbedderIcAssemblerId
                     {
                         CountryCode = countryCode,
-                        ModuleEmbedder = embedderIcAssemblerId,
+                        ModuleEmbedder = moduleEmbedder,
                         ManufacturerInformation = manufacturerInformation
                     },
                     IcIdentifier = icIdentifier
