@@ -108,14 +108,14 @@ namespace CalibrationParsingUtilities
             var record = new WorkshopCardCalibrationRecord();
 
             record.CalibrationPurpose = bytes[offset];
-            offset += 1;
+            offset += CALIBRATION_PURPOSE_SIZE;
 
             record.VehicleIdentificationNumber = GeneralParsingUtilities.ParseIA5String(bytes, offset, VIN_SIZE);
             offset += VIN_SIZE;
 
             record.VehicleRegistration = new VehicleRegistrationIdentification();
             record.VehicleRegistration.VehicleRegistrationNation = bytes[offset];
-            offset += 1;
+            offset += NATION_SIZE;
 
             byte codePage = bytes[offset];
 

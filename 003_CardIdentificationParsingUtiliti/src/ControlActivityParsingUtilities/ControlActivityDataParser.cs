@@ -111,8 +111,8 @@ namespace ControlActivityParsingUtilities
                 }
             };
 
-            byte[] regBytes = new byte[13];  // VEHICLE_REG_SIZE is 13
-            Array.Copy(bytes, offset + 2, regBytes, 0, 13);  // NATION_SIZE (1) + CODE_PAGE_SIZE (1) = 2
+            byte[] regBytes = new byte[VEHICLE_REG_SIZE];
+            Array.Copy(bytes, offset + NATION_SIZE + CODE_PAGE_SIZE, regBytes, 0, VEHICLE_REG_SIZE);
 
             // All 13 bytes being 0x00, 0xFF or '?' gives an empty string. Otherwise ASCII decoding
             // turns bytes above 0x7F into '?', and the trim removes that along with NULs and

@@ -39,10 +39,10 @@ namespace PlacesParsingUtilities
                     PlaceRecords = new List<PlaceRecord>()
                 };
 
-                int offset = 1;
+                int offset = POINTER_SIZE;
                 // Keep reading records until we reach the end of data or find an "empty" record
                 // Array size is 'n' (RECORD_SIZE * n + POINTER_SIZE)
-                var numRecords = (bytes.Length - 1) / RECORD_SIZE;
+                var numRecords = (bytes.Length - POINTER_SIZE) / RECORD_SIZE;
                 // Only whole records are read: 26 bytes give (26 − 1) / 10 = 2 records, and the
                 // last 5 bytes are ignored. A lone pointer byte gives an empty list, and empty
                 // text fails at bytes[0] and returns null.
