@@ -51,7 +51,7 @@ public class DriverApplicationIdentification
                 // Bytes 1-2 become upper-case hex text, so 0x01 0x02 gives "0102". The two-byte
                 // counts at 5-6 and 7-8 are most significant first and are swapped for
                 // BitConverter on a little-endian host, so 0x01 0x00 gives 256.
-                DriverApplicationIdentification ret = new DriverApplicationIdentification
+                return new DriverApplicationIdentification
                 {
                     TypeOfTachographCardId = bytes[0],
                     CardStructureVersion = BitConverter.ToString(new byte[] { bytes[1], bytes[2] }).Replace("-", ""),
@@ -61,8 +61,6 @@ public class DriverApplicationIdentification
                     NoOfCardVehicleRecords = BitConverter.ToUInt16(new byte[] { bytes[8], bytes[7] }, 0),
                     NoOfCardPlaceRecords = bytes[9]
                 };
-
-                return ret; 
             }
             catch (Exception ex)
             {

@@ -33,7 +33,7 @@ namespace ApplicationIdentificationParsingUtilties
                 // Bytes 3, 4, 9 and 10 are single-byte counts. Bytes 5-6 and 7-8 are big-endian
                 // pairs: handing BitConverter the later byte first makes the earlier byte the high
                 // one on a little-endian host, so 0x13 0x88 gives 5000.
-                var card = new WorkshopApplicationIdentification
+                return new WorkshopApplicationIdentification
                 {
                     TypeOfTachographCardId = bytes[0],
                     CardStructureVersion = BitConverter.ToString(new byte[] { bytes[1], bytes[2] }).Replace("-", ""),
@@ -44,8 +44,6 @@ namespace ApplicationIdentificationParsingUtilties
                     NoOfCardPlaceRecords = bytes[9],
                     NoOfCalibrationRecords = bytes[10]
                 };
-
-                return card;
             }
             catch (Exception e)
             {

@@ -43,14 +43,12 @@ namespace ApplicationIdentificationParsingUtilties
 
                 // Swapping bytes[3] and bytes[4] before BitConverter.ToUInt16 reads the count
                 // big-endian on a little-endian host: 0x00 0x0A gives 10, and 0x01 0x00 gives 256.
-                var card = new CompanyApplicationIdentification
+                return new CompanyApplicationIdentification
                 {
                     TypeOfTachographCardId = bytes[0],
                     CardStructureVersion = BitConverter.ToString(new byte[] { bytes[1], bytes[2] }).Replace("-", ""),
                     NoOfCompanyActivityRecords = BitConverter.ToUInt16(new byte[] { bytes[4], bytes[3] }, 0)
                  };
-
-                return card;
             }
             catch (Exception e)
             {

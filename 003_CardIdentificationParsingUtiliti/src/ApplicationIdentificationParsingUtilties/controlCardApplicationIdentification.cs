@@ -44,14 +44,12 @@ namespace ApplicationIdentificationParsingUtilties
                 // The version keeps both bytes as uppercase hex text, so 0x00 0x01 becomes "0001".
                 // The count passes bytes[4] first because BitConverter uses host byte order; on a
                 // little-endian host bytes[3] becomes the high byte, so 0x01 0x2C reads as 300.
-                var card = new ControlApplicationIdentification
+                return new ControlApplicationIdentification
                 {
                     TypeOfTachographCardId = bytes[0],
                     CardStructureVersion = BitConverter.ToString(new byte[] { bytes[1], bytes[2] }).Replace("-", ""),
                     NoOfControlActivityRecords = BitConverter.ToUInt16(new byte[] { bytes[4], bytes[3] }, 0)
                  };
-
-                return card;
             }
             catch (Exception e)
             {

@@ -55,12 +55,11 @@ namespace CardDrivingLicenceInformationParsingUtilities
         {
             // The code page byte is stored but not used for decoding. Encoding.ASCII turns bytes
             // above 127 into '?', and only NUL and space are trimmed from the ends.
-            Name name = new Name
+            return new Name
             {
                 CodePage = bytes[offset],
                 Value = System.Text.Encoding.ASCII.GetString(bytes, offset + CODE_PAGE_SIZE, NAME_SIZE).Trim('\0', ' ')
             };
-            return name;
         }
 
         private static string ParseIA5String(byte[] bytes, int offset, int length)

@@ -118,12 +118,11 @@ namespace CardIdentificationParsingUtilities
         /// </summary>
         private static Name ParseName(byte[] bytes, int offset)
         {
-            Name name = new Name
+            return new Name
             {
                 CodePage = bytes[offset],
                 Value = System.Text.Encoding.ASCII.GetString(bytes, offset + CODE_PAGE_SIZE, NAME_SIZE).Trim('\0', ' ')
             };
-            return name;
         }
 
         /// <summary>
@@ -261,12 +260,11 @@ namespace CardIdentificationParsingUtilities
         /// </summary>
         private static Name ParseName(byte[] bytes, int offset)
         {
-            Name name = new Name
+            return new Name
             {
                 CodePage = bytes[offset],
                 Value = System.Text.Encoding.ASCII.GetString(bytes, offset + 1, 35).Trim('\0', ' ')
             };
-            return name;
         }
 
         /// <summary>

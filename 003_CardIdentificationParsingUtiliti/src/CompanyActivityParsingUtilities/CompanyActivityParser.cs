@@ -222,8 +222,7 @@ namespace CompanyActivityParsingUtilities
 				// ASCII decoding turns 0xFF and every other byte above 127 into '?'. The trim set
 				// then strips that filler from both ends along with NULs and spaces, but filler
 				// inside the text stays.
-				var registrationNumber = Encoding.ASCII.GetString(stringBytes).Trim('\0', ' ', 'ÿ', '?');
-				return registrationNumber;
+				return Encoding.ASCII.GetString(stringBytes).Trim('\0', ' ', 'ÿ', '?');
 			}
 			catch
 			{
@@ -251,8 +250,7 @@ namespace CompanyActivityParsingUtilities
 				}
 
 				// Convert Unix timestamp to DateTime
-				var dateTime = DateTimeOffset.FromUnixTimeSeconds((long)seconds).UtcDateTime;
-				return dateTime;
+				return DateTimeOffset.FromUnixTimeSeconds(seconds).UtcDateTime;
 			}
 			catch
 			{
@@ -284,8 +282,7 @@ namespace CompanyActivityParsingUtilities
 					return "";
 				}
 
-				var result = Encoding.ASCII.GetString(bytes.ToArray()).Trim('\0', ' ', 'ÿ', '?');
-				return result;
+				return Encoding.ASCII.GetString(bytes.ToArray()).Trim('\0', ' ', 'ÿ', '?');
 			}
 			catch
 			{

@@ -222,8 +222,7 @@ namespace ControllerActivityParsingUtilities
 
 				// Bytes above 127 decode to '?' under ASCII and are trimmed only at the ends,
 				// together with NULs and spaces.
-				var registrationNumber = Encoding.ASCII.GetString(stringBytes).Trim('\0', ' ', 'ÿ', '?');
-				return registrationNumber;
+				return Encoding.ASCII.GetString(stringBytes).Trim('\0', ' ', 'ÿ', '?');
 			}
 			catch
 			{
@@ -250,8 +249,7 @@ namespace ControllerActivityParsingUtilities
 				}
 
 				// Convert Unix timestamp to DateTime
-				var dateTime = DateTimeOffset.FromUnixTimeSeconds((long)seconds).UtcDateTime;
-				return dateTime;
+				return DateTimeOffset.FromUnixTimeSeconds(seconds).UtcDateTime;
 			}
 			catch
 			{
@@ -280,8 +278,7 @@ namespace ControllerActivityParsingUtilities
 					return "";
 				}
 
-				var result = Encoding.ASCII.GetString(bytes.ToArray()).Trim('\0', ' ', 'ÿ', '?');
-				return result;
+				return Encoding.ASCII.GetString(bytes.ToArray()).Trim('\0', ' ', 'ÿ', '?');
 			}
 			catch
 			{

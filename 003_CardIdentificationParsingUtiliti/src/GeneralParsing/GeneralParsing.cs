@@ -212,9 +212,7 @@ namespace GeneralParsing
         /// </summary>
         public static string generateJsonFilePath(string p_fileName)
         {
-            string filePath = Path.Combine("dumps\\" + DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss"), p_fileName);
-
-            return filePath;
+            return Path.Combine("dumps\\" + DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss"), p_fileName);
         }
 
         /// <summary>
