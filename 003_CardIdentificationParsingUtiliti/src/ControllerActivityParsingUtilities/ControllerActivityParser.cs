@@ -137,8 +137,8 @@ namespace ControllerActivityParsingUtilities
 		{
 			// ControlledCardNumber resolves to the class at the end of this file, because names in
 			// the enclosing namespace are found before the file-level using directive.
-			// ControlledVehicleRegistration has no local class and comes from
-			// CompanyActivityParsingUtilities.
+			// ControlledVehicleRegistration likewise resolves to this namespace's own class in
+			// ControlledVehicleRegistration.cs.
 			var card = new ControlledCardNumber();
 
 			// Card Type (1 byte)
