@@ -1001,7 +1001,7 @@ public static class VUActivitiesParser
 
         // RawValue keeps the undecoded word, but ActivityChangeInfoToBytes ignores it and rebuilds
         // the word from the decoded fields.
-        var changeInfo = new ActivityChangeInfo
+        return new ActivityChangeInfo
         {
             RawValue = rawValue,
             Slot = (SlotType)((rawValue & 0x8000) == 0 ? 0 : 1),
@@ -1010,8 +1010,6 @@ public static class VUActivitiesParser
             Activity = (ActivityType)((rawValue >> 11) & 0x03),
             TimeOfChange = (ushort)(rawValue & 0x07FF)
         };
-
-        return changeInfo;
     }
 
     /// <summary>

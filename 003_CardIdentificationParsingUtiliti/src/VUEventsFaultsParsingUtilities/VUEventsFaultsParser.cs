@@ -556,7 +556,7 @@ namespace VUEventsFaultsParsingUtilities
         {
             try
             {
-                var record = new VUFaultRecord
+                return new VUFaultRecord
                 {
                     FaultType = (EventFaultType)data[offset++],
                     FaultRecordPurpose = (EventFaultRecordPurpose)data[offset++],
@@ -567,8 +567,6 @@ namespace VUEventsFaultsParsingUtilities
                     CardNumberDriverSlotEnd = ParseFullCardNumber(data, ref offset),
                     CardNumberCodriverSlotEnd = ParseFullCardNumber(data, ref offset)
                 };
-
-                return record;
             }
             catch (Exception ex)
             {
@@ -620,7 +618,7 @@ namespace VUEventsFaultsParsingUtilities
         {
             try
             {
-                var record = new VUEventRecord
+                return new VUEventRecord
                 {
                     EventType = (EventFaultType)data[offset++],
                     EventRecordPurpose = (EventFaultRecordPurpose)data[offset++],
@@ -632,8 +630,6 @@ namespace VUEventsFaultsParsingUtilities
                     CardNumberCodriverSlotEnd = ParseFullCardNumber(data, ref offset),
                     SimilarEventsNumber = data[offset++]
                 };
-
-                return record;
             }
             catch (Exception ex)
             {
@@ -715,7 +711,7 @@ namespace VUEventsFaultsParsingUtilities
         {
             try
             {
-                var record = new VUOverSpeedingEventRecord
+                return new VUOverSpeedingEventRecord
                 {
                     EventType = (EventFaultType)data[offset++],
                     EventRecordPurpose = (EventFaultRecordPurpose)data[offset++],
@@ -726,8 +722,6 @@ namespace VUEventsFaultsParsingUtilities
                     CardNumberDriverSlotBegin = ParseFullCardNumber(data, ref offset),
                     SimilarEventsNumber = data[offset++]
                 };
-
-                return record;
             }
             catch (Exception ex)
             {
@@ -778,7 +772,7 @@ namespace VUEventsFaultsParsingUtilities
         {
             try
             {
-                var record = new VUTimeAdjustmentRecord
+                return new VUTimeAdjustmentRecord
                 {
                     OldTimeValue = ParseTimeReal(data, ref offset),
                     NewTimeValue = ParseTimeReal(data, ref offset),
@@ -786,8 +780,6 @@ namespace VUEventsFaultsParsingUtilities
                     WorkshopAddress = ParseAddress(data, ref offset),
                     WorkshopCardNumber = ParseFullCardNumber(data, ref offset)
                 };
-
-                return record;
             }
             catch (Exception ex)
             {

@@ -658,8 +658,7 @@ public static class VUOverviewParser
         offset += VIN_SIZE;
         
         // Convert to string and trim null bytes and spaces
-        var vin = Encoding.ASCII.GetString(vinBytes).Trim('\0', ' ');
-        return vin;
+        return Encoding.ASCII.GetString(vinBytes).Trim('\0', ' ');
     }
 
     /// <summary>

@@ -807,7 +807,7 @@ namespace VUTechnicalDataParsingUtilities
         {
             try
             {
-                var record = new VUCalibrationRecord
+                return new VUCalibrationRecord
                 {
                     // Parse calibration purpose
                     CalibrationPurpose = (CalibrationPurpose)data[offset++],
@@ -860,8 +860,6 @@ namespace VUTechnicalDataParsingUtilities
                     // Parse next calibration date
                     NextCalibrationDate = ParseTimeReal(data, ref offset)
                 };
-                
-                return record;
             }
             catch (Exception ex)
             {
@@ -874,7 +872,7 @@ namespace VUTechnicalDataParsingUtilities
         {
             // The nation byte is read without a bounds check. Running off the end throws, and
             // ParseVUCalibrationRecord catches it.
-            var vehicleReg = new VehicleRegistrationIdentification
+            return new VehicleRegistrationIdentification
             {
                 // Parse vehicle registration nation
                 VehicleRegistrationNation = data[offset++],
@@ -882,8 +880,6 @@ namespace VUTechnicalDataParsingUtilities
                 // Parse vehicle registration number
                 VehicleRegistrationNumber = ParseVehicleRegistrationNumber(data, ref offset)
             };
-            
-            return vehicleReg;
         }
         
         private static VehicleRegistrationNumber ParseVehicleRegistrationNumber(byte[] data, ref int offset)
