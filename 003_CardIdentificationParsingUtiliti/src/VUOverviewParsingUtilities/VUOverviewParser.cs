@@ -780,8 +780,8 @@ public static class VUOverviewParser
             RawValue = statusByte,
             // Lower 4 bits: Driver slot
             // Upper 4 bits: Co-driver slot
-            DriverSlotCardType = (CardType)(byte)(statusByte & 0x0F),
-            CoDriverSlotCardType = (CardType)(byte)((statusByte >> 4) & 0x0F)
+            DriverSlotCardType = (CardType)(statusByte & 0x0F),
+            CoDriverSlotCardType = (CardType)((statusByte >> 4) & 0x0F)
         };
     }
 
