@@ -664,7 +664,7 @@ public static class VUActivitiesParser
     /// </summary>
     private static int ParseOdometerShort(byte[] data, ref int offset)
     {
-        if (offset + 3 > data.Length)
+        if (offset + ODOMETER_SHORT_SIZE > data.Length)
         {
             throw new ArgumentException($"Not enough bytes for OdometerShort at offset {offset}");
         }
@@ -674,7 +674,7 @@ public static class VUActivitiesParser
         var value = (data[offset] << 16) |
                     (data[offset + 1] << 8) |
                     data[offset + 2];
-        offset += 3;
+        offset += ODOMETER_SHORT_SIZE;
 
         return value;
     }
@@ -970,7 +970,7 @@ public static class VUActivitiesParser
         // remain, keeps the changes already read and leaves the declared count unchanged.
         for (int i = 0; i < noOfActivityChanges; i++)
         {
-            if (offset + 2 > data.Length)
+            if (offset + ACTIVITY_CHANGE_INFO_SIZE > data.Length)
             {
                 Console.WriteLine($"Warning: Not enough bytes for activity change {i + 1} at offset {offset}");
                 break;
@@ -988,7 +988,7 @@ public static class VUActivitiesParser
     /// </summary>
     private static ActivityChangeInfo ParseActivityChangeInfo(byte[] data, ref int offset)
     {
-        if (offset + 2 > data.Length)
+        if (offset + ACTIVITY_CHANGE_INFO_SIZE > data.Length)
         {
             throw new ArgumentException($"Not enough bytes for ActivityChangeInfo at offset {offset}");
         }
@@ -997,7 +997,7 @@ public static class VUActivitiesParser
         // 13 are clear. (0x8A3C >> 11) & 3 gives Activity 1, and 0x8A3C & 0x7FF gives TimeOfChange
         // 572.
         var rawValue = (ushort)((data[offset] << 8) | data[offset + 1]);
-        offset += 2;
+        offset += ACTIVITY_CHANGE_INFO_SIZE;
 
         // RawValue keeps the undecoded word, but ActivityChangeInfoToBytes ignores it and rebuilds
         // the word from the decoded fields.

@@ -1184,18 +1184,18 @@ namespace VUTechnicalDataParsingUtilities
         /// </summary>
         private static int GetMinimumSize()
         {
-            return 36 +                      // Manufacturer name
-                   36 +                      // Manufacturer address
-                   16 +                      // Part number
-                   8 +                       // Serial number
-                   4 +                       // Software version
-                   4 +                       // Software installation date
-                   4 +                       // Manufacturing date
-                   8 +                       // Approval number
-                   8 +                       // Sensor serial number
-                   8 +                       // Sensor approval number
-                   4 +                       // Sensor pairing date
-                   1;                        // Number of calibration records
+            return NAME_SIZE +                       // Manufacturer name
+                   ADDRESS_SIZE +                    // Manufacturer address
+                   VU_PART_NUMBER_SIZE +             // Part number
+                   EXTENDED_SERIAL_NUMBER_SIZE +     // Serial number
+                   VU_SOFTWARE_VERSION_SIZE +        // Software version
+                   4 +                               // Software installation date
+                   4 +                               // Manufacturing date
+                   VU_APPROVAL_NUMBER_SIZE +         // Approval number
+                   EXTENDED_SERIAL_NUMBER_SIZE +     // Sensor serial number
+                   SENSOR_APPROVAL_NUMBER_SIZE +     // Sensor approval number
+                   4 +                               // Sensor pairing date
+                   1;                                // Number of calibration records
         }
         
         /// <summary>
