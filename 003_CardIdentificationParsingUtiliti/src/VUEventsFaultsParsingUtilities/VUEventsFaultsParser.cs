@@ -661,10 +661,6 @@ namespace VUEventsFaultsParsingUtilities
             if (offset >= data.Length)
                 throw new ArgumentException($"Not enough bytes for NumberOfOverspeedSince at offset {offset}");
 
-            // Only parse 1 byte for NumberOfOverspeedSince (not 4 bytes)
-            if (data.Length - offset < 1)
-                throw new ArgumentException($"Not enough bytes for NumberOfOverspeedSince at offset {offset}");
-                
             controlData.NumberOfOverspeedSince = data[offset++];
             
             return controlData;
