@@ -22,9 +22,7 @@ namespace CardDrivingLicenceInformationParsingUtilities
                 byte[] bytes = new byte[hexString.Length / 2];
                 for (int i = 0; i < hexString.Length; i += 2)
                 {
-                    // The radix argument is LICENCE_NUMBER_SIZE, which is 16, so the conversion is
-                    // hexadecimal; changing that constant would change the radix as well.
-                    bytes[i / 2] = Convert.ToByte(hexString.Substring(i, 2), LICENCE_NUMBER_SIZE);
+                    bytes[i / 2] = Convert.ToByte(hexString.Substring(i, 2), 16);
                 }
 
                 // Fields sit at fixed positions: the name block at 0 to 35, the nation at 36 and
@@ -57,12 +55,11 @@ namespace CardDrivingLicenceInformationParsingUtilities
         {
             // The code page byte is stored but not used for decoding. Encoding.ASCII turns bytes
             // above 127 into '?', and only NUL and space are trimmed from the ends.
-            Name name = new Name
+            return new Name
             {
                 CodePage = bytes[offset],
                 Value = System.Text.Encoding.ASCII.GetString(bytes, offset + CODE_PAGE_SIZE, NAME_SIZE).Trim('\0', ' ')
             };
-            return name;
         }
 
         private static string ParseIA5String(byte[] bytes, int offset, int length)
